@@ -1,0 +1,23 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
+using System.Linq;
+using Transaction = Autodesk.Revit.DB.Transaction;
+
+namespace PelvaLix.Tools;
+
+// Presentation pipeline: building an album from the selected sheets,
+// coating with patterns and "paste identical".
+internal enum ZoneKind { Plan, Elevation, Section, Table, Legend, Render, Image, Swatches, Text, Title, Openings }
+/// <summary>
+/// Members are numbered 0 to 5 in order, so inserting one renumbers the rest.
+/// </summary>
+internal enum LogoPlace { ReplaceExisting, TopRight, TopLeft, BottomLeft, Center, StampCell }
+internal enum PartMat { Body, Band, Gkl, Oak, Metal, Brass, Led, Diffuser }
+
+internal enum FrameKind { Column, NoColumn, Title }
+
+/// <summary>
+/// PlanStyle runs from Measure as 0 to Key as 9 in declared order.
+/// </summary>
+internal enum PlanStyle { Measure, Demolition, Partitions, Furniture, Floors, Ceilings, Lighting, Sockets, Plumbing, Key }
