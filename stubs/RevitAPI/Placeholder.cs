@@ -1,0 +1,2 @@
+// Stand-in for the Revit API.
+namespace Autodesk.Revit.DB { }
