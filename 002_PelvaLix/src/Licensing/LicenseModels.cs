@@ -65,6 +65,23 @@ namespace PelvaLix.Licensing
         /// here; owners always show as owner whatever Active says.
         /// </summary>
         public string Status => IsOwner ? "Владелец" : Active ? "Активна" : "Ожидает одобрения / срок истёк";
+
+        // Пробный период идёт сейчас; истёкший пробный сервер присылает как false.
+        public bool Trial { get; set; }
+        // Была или есть платная подписка (не пробный период).
+        public bool Paid { get; set; }
+        public bool IsBureau { get; set; }
+        /// <summary>
+        /// End of the trial or the subscription; null with Active means open-ended.
+        /// </summary>
+        public DateTimeOffset? Ends { get; set; }
+        /// <summary>
+        /// Whole days left until Ends, counted up and never below 0: 29.2 days left gives 30.
+        /// </summary>
+        public int DaysLeft => Ends == null ? 0 : Math.Max(0, (int)Math.Ceiling((Ends.Value - DateTimeOffset.Now).TotalDays));
+        public string KindText => IsOwner ? "Владелец" : IsBureau ? "Сотрудник бюро" : "Пользователь";
+        public string RegisteredText => RequestedAt == default ? "—" : RequestedAt.ToLocalTime().ToString("dd.MM.yyyy");
+        public string LastLoginText => LastLogin == default ? "—" : LastLogin.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
     }
 
     internal sealed class LoginResult
@@ -96,6 +113,8 @@ namespace PelvaLix.Licensing
         public decimal? MonthlyUsd { get; set; }
         public decimal? AnnualUsd { get; set; }
         public bool PaymentsEnabled { get; set; }
+        // Ник поддержки в Telegram, без «@».
+        public string Telegram { get; set; }
     }
 
     internal sealed class Commerce
@@ -105,5 +124,37 @@ namespace PelvaLix.Licensing
         public string SellerCountry { get; set; }
         public string SellerType { get; set; }
         public string SellerName { get; set; }
+    }
+
+    // Список кодов доступа в кабинете владельца.
+    internal sealed class CodeList
+    {
+        public AccessCode[] Codes { get; set; }
+    }
+
+    internal sealed class AccessCode
+    {
+        public string Code { get; set; }
+        public int Days { get; set; }
+        public bool Bureau { get; set; }
+        /// <summary>
+        /// Null while the code is free; otherwise the e-mail that redeemed it.
+        /// </summary>
+        public string UsedBy { get; set; }
+        public string For => Bureau ? "Сотрудник бюро" : "Обычный";
+        public string State => UsedBy == null ? "Свободен" : "Активирован: " + UsedBy;
+    }
+
+    // Ответ на создание кодов: новые коды и их срок.
+    internal sealed class CreatedCodes
+    {
+        public string[] Codes { get; set; }
+        public int Days { get; set; }
+    }
+
+    // Сервер не ответил: нет сети, тайм-аут или шлюз недоступен. Сохранённый вход при этом не трогаем.
+    internal sealed class ServerUnavailableException : Exception
+    {
+        public ServerUnavailableException(string message, Exception inner = null) : base(message, inner) { }
     }
 }
