@@ -109,7 +109,7 @@ static int DrawMain(DiaPaint pt,DiaGraph g,double W,double H){
  double dxAll=acx-(minX2+maxX2)/2,dyAll=acy-(minY2+maxY2)/2; for(int i=0;i<n;i++){ px[i]+=dxAll; py[i]+=dyAll; }
  int overlaps=DiaLayout.Overlaps(px,py,r,0.5);
 
- var ink=DiaColor.Hex("1F1D1D"), mid=DiaColor.Hex("8A847E"), gold=DiaColor.Hex("B08D57");
+ Color ink=DiaColor.Hex("1F1D1D"), mid=DiaColor.Hex("8A847E"), gold=DiaColor.Hex("B08D57");
  // двери и проёмы под кружками; главный путь — толще и чернее
  foreach(var l in g.Links.OrderBy(l=>l.Uses).ThenBy(l=>l.A).ThenBy(l=>l.B)){
   int A=l.A,B=l.B; double ux=px[B]-px[A],uy=py[B]-py[A],len=Math.Sqrt(ux*ux+uy*uy);
@@ -170,7 +170,7 @@ static void DrawGradient(DiaPaint pt,DiaGraph g,double W,double H){
  // Each column is centred vertically and filled top-down in its sorted order.
  for(int c=0;c<groups;c++){ double cx=lMar+(c+0.5)*colW; double total=cols[c].Sum(i=>2*r[i]+5.5)+Math.Max(0,cols[c].Count-1)*2.5; double cy=colBot+colH/2+total/2;
  foreach(var i in cols[c]){ x[i]=cx; y[i]=cy-r[i]; cy-=2*r[i]+5.5+2.5; } }
- var light=DiaColor.Hex("B8B2AB"), ink=DiaColor.Hex("1F1D1D");
+ Color light=DiaColor.Hex("B8B2AB"), ink=DiaColor.Hex("1F1D1D");
  // Only each room's Prev link is drawn, so the chart shows the path tree, not every connection.
  for(int i=0;i<n;i++){ if(i==E||g.Prev[i]<0)continue; int pr=g.Prev[i];
   double ux=x[i]-x[pr],uy=y[i]-y[pr],len=Math.Sqrt(ux*ux+uy*uy); if(len<1e-6)continue; ux/=len;uy/=len;

@@ -2,8 +2,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using PelvaLix.Tools;
-using PelvaLix.ViewModels;
-using PelvaLix.Views;
 using Document = Autodesk.Revit.DB.Document;
 
 namespace PelvaLix.Commands;

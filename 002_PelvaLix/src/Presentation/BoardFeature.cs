@@ -225,7 +225,7 @@ static class BoardFeature
         using (var t = new Transaction(doc, "Privavex: планшет подачи"))
         {
             t.Start(); RevitHelpers.Quiet(t);
-            var sheet = Kit.NewSheet(doc, "Подача · Планшет " + o.Format, tb);
+            var sheet = Kit.NewSheet(doc, "Подача · Планшет " + o.Format, tb, false);
             res.Sheet = sheet;
             doc.Regenerate();
             (double Wf, double Hf, XYZ Origin) area;

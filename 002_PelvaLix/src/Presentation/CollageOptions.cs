@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
-using PelvaLix.Core;
 using PelvaLix.Tools;
 
 namespace PelvaLix.Presentation
@@ -20,7 +19,7 @@ namespace PelvaLix.Presentation
     internal sealed class CollageResult
     {
         public string Folder;          // where the files are
-        public List<(string display, string path)> Files = new List<(string, string)>();
+        public List<(string Key, string Path)> Files = new List<(string, string)>();
         public ViewSheet Sheet;
         public string KeptView;
         public List<string> Problems = new List<string>();   // what failed and why, for the report

@@ -72,13 +72,15 @@ namespace PelvaLix.Presentation
                 // leaves a usable name.
                 try
                 {
-                    if (System.Windows.Media.Fonts.SystemFontFamilies.Any(
-                        f => string.Equals(f.Source, "Inter", StringComparison.OrdinalIgnoreCase))) _font = "Inter";
+                    if (HasInter()) _font = "Inter";
                 }
                 catch { }
                 return _font;
             }
         }
+        // Kept apart from Font so that a missing WPF font system also lands in the catch above.
+        private static bool HasInter() => System.Windows.Media.Fonts.SystemFontFamilies.Any(
+            f => string.Equals(f.Source, "Inter", StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Площадь в подписи, м².</summary>
         public static string M2(double m2) { return m2.ToString("0.0", RevitHelpers.RuCulture); }

@@ -75,7 +75,7 @@ internal sealed class DiaGraph
             .Where(r => r.Area > 1e-6 && r.Location != null).ToList();
 
     /// <summary>Уровни, на которых есть помещения, по высоте (от низу к верху).</summary>
-    public static List<(Level level, int rooms)> LevelsWithRooms(Document doc) =>
+    public static List<(Level Level, int Rooms)> LevelsWithRooms(Document doc) =>
         PlacedRooms(doc).GroupBy(r => r.LevelId.IdValue())
             .Select(g => (doc.GetElement(g.First().LevelId) as Level, g.Count()))
             .Where(x => x.Item1 != null).OrderBy(x => x.Item1!.ProjectElevation).ToList()!;

@@ -155,7 +155,7 @@ namespace PelvaLix.Presentation
         }
 
         /// <summary>Текстовая надпись заданного размера, цвета и начертания.</summary>
-        public TextNote Text(XYZ at, string s, double sizeMm, string hex, bool bold,
+        public TextNote Text(XYZ at, string s, double sizeMm, string hex, bool bold = false,
             HorizontalTextAlignment h = HorizontalTextAlignment.Left,
             VerticalTextAlignment v = VerticalTextAlignment.Bottom)
         {

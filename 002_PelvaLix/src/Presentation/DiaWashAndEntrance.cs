@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using PelvaLix.Models;
 using PelvaLix.Tools;
 
 namespace PelvaLix.Presentation

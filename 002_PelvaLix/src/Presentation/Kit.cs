@@ -16,7 +16,7 @@ namespace PelvaLix.Presentation
         private const BuiltInParameter ShadowsParameter = (BuiltInParameter)(-1005132);
         private const BuiltInParameter ViewPhaseParameter = (BuiltInParameter)(-1012102);
 
-        private static readonly BuiltInCategory[] BuildingCats;
+        private static readonly BuiltInCategory[] BuildingCats = PodBoardKit.BuildingCats;
 
         /// <summary>
         /// Revit's internal length unit is the foot, and 304.8 mm make one foot. Example: Mm(841)
@@ -248,6 +248,59 @@ namespace PelvaLix.Presentation
             {
             }
             return view;
+        }
+
+        /// <summary>
+        /// A new plan of the same level, type and phase as src, without its annotations and
+        /// overrides. Returns null when src has no level or Revit refuses to create the plan.
+        /// </summary>
+        public static ViewPlan FreshPlan(Document doc, ViewPlan src, string name)
+        {
+            if (src?.GenLevel == null)
+            {
+                return null;
+            }
+            try
+            {
+                ElementId typeId = src.GetTypeId();
+                if (!(doc.GetElement(typeId) is ViewFamilyType type) || type.ViewFamily != ViewFamily.FloorPlan)
+                {
+                    typeId = new FilteredElementCollector(doc)
+                        .OfClass(typeof(ViewFamilyType))
+                        .Cast<ViewFamilyType>()
+                        .FirstOrDefault(x => x.ViewFamily == ViewFamily.FloorPlan)?.Id;
+                }
+                if (typeId == null)
+                {
+                    return null;
+                }
+                ViewPlan view = ViewPlan.Create(doc, typeId, src.GenLevel.Id);
+                try
+                {
+                    view.Name = UniqueViewName(doc, name);
+                }
+                catch
+                {
+                }
+                try
+                {
+                    view.Scale = src.Scale;
+                    Parameter phase = src.get_Parameter(ViewPhaseParameter);
+                    Parameter to = view.get_Parameter(ViewPhaseParameter);
+                    if (phase != null && to != null && !to.IsReadOnly)
+                    {
+                        to.Set(phase.AsElementId());
+                    }
+                }
+                catch
+                {
+                }
+                return view;
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         public static string ExportImage(Document doc, View view, string pngPath, int pixels = 2400)

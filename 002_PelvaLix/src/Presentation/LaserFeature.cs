@@ -8,6 +8,8 @@ using Autodesk.Revit.UI;
 using PelvaLix.Presentation;
 using PelvaLix.Tools;
 using PelvaLix.UI;
+using ComboBox = System.Windows.Controls.ComboBox;
+using TextBox = System.Windows.Controls.TextBox;
 
 namespace PelvaLix.Presentation
 {

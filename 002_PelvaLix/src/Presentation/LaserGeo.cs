@@ -113,7 +113,7 @@ namespace PelvaLix.Presentation
         // Box-joint edge: the edge of the outer outline along x = xMin (atMin) or x = xMax that spans at least 60% of the
         // outline's height gets alternating fingers of depth t, protruding outward (protrude) or cut into the part.
         // ranges gets the y-range of every finger. If there is no such edge, the outline is returned unchanged.
-        public static List<LaserPt> Fingers(List<LaserPt> outer, bool atMin, double t, bool protrude, List<(double a, double b)> ranges)
+        public static List<LaserPt> Fingers(List<LaserPt> outer, bool atMin, double t, bool protrude, List<(double a, double b)> ranges = null)
         {
             double ex = atMin ? outer.Min(p => p.X) : outer.Max(p => p.X);
             double y0 = outer.Min(p => p.Y), y1 = outer.Max(p => p.Y);

@@ -263,7 +263,7 @@ namespace PelvaLix.Presentation
             catch { }
         }
 
-        public static View Duplicate(Document doc, View src, string name, bool detailing)
+        public static View Duplicate(Document doc, View src, string name, bool detailing = true)
         {
             if (src == null) return null;
             // If the view cannot be copied with detailing, a plain duplicate is made instead.
@@ -454,5 +454,14 @@ namespace PelvaLix.Presentation
         public string Format = "A1";
         public string Title = "", Subtitle = "";
         public bool Realistic = true;
+    }
+
+    sealed class BoardResult
+    {
+        public ViewSheet Sheet;
+        public int Views;
+        public List<string> Made = new List<string>();
+        public List<string> Skipped = new List<string>();
+        public bool NorthPlaced, ScaleBarPlaced, ShadowsToggled;
     }
 }

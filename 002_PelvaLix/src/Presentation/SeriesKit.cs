@@ -331,7 +331,7 @@ namespace PelvaLix.Presentation
         }
 
         // Resets a 3D view for clean shots: no template, given style, no section box, annotations hidden.
-        public static void Clean3D(Document doc, View3D v, DisplayStyle style, bool shadows)
+        public static void Clean3D(Document doc, View3D v, DisplayStyle style, bool shadows = false)
         {
             try { v.ViewTemplateId = ElementId.InvalidElementId; } catch { }
             try { v.DisplayStyle = style; } catch { }

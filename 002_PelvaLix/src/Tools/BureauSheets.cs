@@ -19,15 +19,15 @@ namespace PelvaLix.Tools
     /// </summary>
     internal static class BureauSheets
     {
-        public static readonly IReadOnlyList<SheetLayout> Layouts = Build();
-
-        private static readonly ViewType[] VPlan;
-        private static readonly ViewType[] VCeil;
-        private static readonly ViewType[] VElev;
-        private static readonly ViewType[] VNode;
-        private static readonly ViewType[] VTable;
-        private static readonly ViewType[] VLegend;
-        private static readonly ViewType[] VRender;
+        // Plans, ceiling plans (lighting plans may be floor plans), elevations (wall elevations may be
+        // sections), nodes, schedules, legends and renders: the view types each zone may take.
+        private static readonly ViewType[] VPlan = { ViewType.FloorPlan, ViewType.AreaPlan, ViewType.EngineeringPlan };
+        private static readonly ViewType[] VCeil = { ViewType.CeilingPlan, ViewType.FloorPlan };
+        private static readonly ViewType[] VElev = { ViewType.Elevation, ViewType.Section };
+        private static readonly ViewType[] VNode = { ViewType.Section, ViewType.Detail, ViewType.DraftingView };
+        private static readonly ViewType[] VTable = { ViewType.Schedule };
+        private static readonly ViewType[] VLegend = { ViewType.Legend };
+        private static readonly ViewType[] VRender = { ViewType.ThreeD, ViewType.Rendering };
 
         private const string Facades = "север|юг|восток|запад|north|south|east|west|фасад";
 
@@ -44,7 +44,11 @@ namespace PelvaLix.Tools
         private const double CW = 58;
         private const double FW = 383;
 
-        private static readonly int[] Scales;
+        // Denominators Fit may choose, finest first.
+        private static readonly int[] Scales = { 1, 2, 5, 10, 15, 20, 25, 30, 40, 50, 75, 100, 125, 150, 200, 250, 300, 400, 500, 1000 };
+
+        // Static initialisers run in textual order, so the layouts are built after the data above.
+        public static readonly IReadOnlyList<SheetLayout> Layouts = Build();
 
         internal static string KindLabel(ZoneKind k) => k switch
         {

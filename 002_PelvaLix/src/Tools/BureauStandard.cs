@@ -48,10 +48,101 @@ static class BureauArch
 
     public const string AdditionsPath = @"C:\ProgramData\PRIVAVEX\Library\PRIVAVEX Бюро — дополнения.rvt";
 
-    static readonly BuiltInCategory[] ComponentCats;
-    static readonly BuiltInCategory[] TagCats;
+    static readonly BuiltInCategory[] ComponentCats =
+    {
+        BuiltInCategory.OST_Furniture, BuiltInCategory.OST_FurnitureSystems, BuiltInCategory.OST_Casework,
+        BuiltInCategory.OST_PlumbingFixtures, BuiltInCategory.OST_LightingFixtures, BuiltInCategory.OST_ElectricalFixtures,
+        BuiltInCategory.OST_SpecialityEquipment, BuiltInCategory.OST_MechanicalEquipment, BuiltInCategory.OST_GenericModel,
+        BuiltInCategory.OST_Planting, BuiltInCategory.OST_Entourage,
+    };
+    static readonly BuiltInCategory[] TagCats =
+    {
+        BuiltInCategory.OST_DoorTags, BuiltInCategory.OST_WindowTags, BuiltInCategory.OST_RoomTags, BuiltInCategory.OST_WallTags,
+        BuiltInCategory.OST_FurnitureTags, BuiltInCategory.OST_MultiCategoryTags, BuiltInCategory.OST_KeynoteTags,
+    };
 
-    public static readonly IReadOnlyList<BureauKind> Kinds;
+    // Порядок — как на ленте (App.cs): строительство, движение, оси и отметки, помещения, оформление.
+    // Системные типы ставятся через тип по умолчанию и команду Revit, семейства — сразу.
+    public static readonly IReadOnlyList<BureauKind> Kinds = new List<BureauKind>
+    {
+        new BureauKind { Id = "Wall", Title = "Стена", Plural = "Стены", RibbonText = "Стена", Icon = "bwall",
+            Tip = "Стены из шаблона бюро PRIVAVEX: выберите тип — он загрузится в проект, и начнётся постановка стены.",
+            Items = d => new FilteredElementCollector(d).OfClass(typeof(WallType)).Cast<WallType>().Where(t => t.Kind != WallKind.Curtain),
+            DefaultGroup = ElementTypeGroup.WallType, Command = PostableCommand.ArchitecturalWall },
+        new BureauKind { Id = "Door", Title = "Дверь", Plural = "Двери", RibbonText = "Дверь", Icon = "bdoor",
+            Tip = "Двери из шаблона и библиотеки бюро PRIVAVEX: выберите дверь — она загрузится в проект, и начнётся постановка.",
+            Items = d => Symbols(d, BuiltInCategory.OST_Doors), Command = PostableCommand.Door, Folders = new[] { "01 Двери" } },
+        new BureauKind { Id = "Window", Title = "Окно", Plural = "Окна", RibbonText = "Окно", Icon = "bwindow",
+            Tip = "Окна из шаблона и библиотеки бюро PRIVAVEX: выберите окно — оно загрузится в проект, и начнётся постановка.",
+            Items = d => Symbols(d, BuiltInCategory.OST_Windows), Command = PostableCommand.Window, Folders = new[] { "02 Окна" } },
+        new BureauKind { Id = "Component", Title = "Компонент", Plural = "Компоненты", RibbonText = "Компонент", Icon = "bcomponent",
+            Tip = "Мебель, оборудование, сантехника и светильники бюро PRIVAVEX по категориям: выберите — и ставьте.",
+            Items = d => Symbols(d, ComponentCats), Command = PostableCommand.PlaceAComponent, Folders = new[] { "03 Компоненты" } },
+        new BureauKind { Id = "Column", Title = "Колонна", Plural = "Колонны", RibbonText = "Колонна", Icon = "bcolumn",
+            Tip = "Колонны из шаблона и библиотеки бюро PRIVAVEX: выберите колонну — она загрузится в проект, и начнётся постановка.",
+            Items = d => Symbols(d, BuiltInCategory.OST_Columns, BuiltInCategory.OST_StructuralColumns),
+            Command = PostableCommand.ArchitecturalColumn, Folders = new[] { "04 Колонны" } },
+        new BureauKind { Id = "Roof", Title = "Крыша", Plural = "Крыши", RibbonText = "Крыша", Icon = "broof",
+            Tip = "Крыши из шаблона бюро PRIVAVEX: выберите тип — он станет типом по умолчанию, и начнётся построение крыши по контуру.",
+            Items = d => new FilteredElementCollector(d).OfCategory(BuiltInCategory.OST_Roofs).WhereElementIsElementType(),
+            DefaultGroup = ElementTypeGroup.RoofType, Command = PostableCommand.RoofByFootprint },
+        new BureauKind { Id = "Ceiling", Title = "Потолок", Plural = "Потолки", RibbonText = "Потолок", Icon = "bceiling",
+            Tip = "Потолки из шаблона бюро PRIVAVEX: выберите тип — он станет типом по умолчанию, и начнётся постановка потолка.",
+            Items = d => new FilteredElementCollector(d).OfClass(typeof(CeilingType)),
+            DefaultGroup = ElementTypeGroup.CeilingType, Command = PostableCommand.Ceiling },
+        new BureauKind { Id = "Floor", Title = "Перекрытие", Plural = "Перекрытия", RibbonText = "Перекрытие", Icon = "bfloor",
+            Tip = "Перекрытия и полы из шаблона бюро PRIVAVEX: выберите тип — он станет типом по умолчанию, и начнётся построение.",
+            Items = d => new FilteredElementCollector(d).OfClass(typeof(FloorType)),
+            DefaultGroup = ElementTypeGroup.FloorType, Command = PostableCommand.ArchitecturalFloor },
+        new BureauKind { Id = "Curtain", Title = "Витраж", Plural = "Витражи", RibbonText = "Витраж", Icon = "bcurtain",
+            Tip = "Витражи из шаблона бюро PRIVAVEX: выберите тип — он станет типом стены по умолчанию, и начнётся постановка.",
+            Items = d => new FilteredElementCollector(d).OfClass(typeof(WallType)).Cast<WallType>().Where(t => t.Kind == WallKind.Curtain),
+            DefaultGroup = ElementTypeGroup.WallType, Command = PostableCommand.ArchitecturalWall },
+        new BureauKind { Id = "Stair", Title = "Лестница", Plural = "Лестницы", RibbonText = "Лестница", Icon = "bstair",
+            Tip = "Лестницы из шаблона бюро PRIVAVEX: выберите тип — он станет типом по умолчанию, и начнётся построение лестницы.",
+            Items = d => new FilteredElementCollector(d).OfCategory(BuiltInCategory.OST_Stairs).WhereElementIsElementType(),
+            DefaultGroup = ElementTypeGroup.StairsType, Command = PostableCommand.Stair },
+        new BureauKind { Id = "Railing", Title = "Ограждение", Plural = "Ограждения", RibbonText = "Ограждение", Icon = "brailing",
+            Tip = "Ограждения из шаблона бюро PRIVAVEX: выберите тип — он станет типом по умолчанию, и начнётся эскиз ограждения.",
+            Items = d => new FilteredElementCollector(d).OfCategory(BuiltInCategory.OST_StairsRailing).WhereElementIsElementType(),
+            DefaultGroup = ElementTypeGroup.StairsRailingType, Command = PostableCommand.Railing },
+        new BureauKind { Id = "Grid", Title = "Ось", Plural = "Оси", RibbonText = "Ось", Icon = "bgrid",
+            Tip = "Оси бюро PRIVAVEX: выберите тип осей — он станет типом по умолчанию, и начнётся построение оси.",
+            Items = d => new FilteredElementCollector(d).OfCategory(BuiltInCategory.OST_Grids).WhereElementIsElementType(),
+            DefaultGroup = ElementTypeGroup.GridType, Command = PostableCommand.Grid },
+        new BureauKind { Id = "Section", Title = "Разрез", Plural = "Разрезы", RibbonText = "Разрез", Icon = "bsection",
+            Tip = "Разрезы бюро PRIVAVEX: выберите тип разреза — он станет типом по умолчанию, и начнётся построение разреза.",
+            Items = d => ViewTypes(d, ViewFamily.Section),
+            DefaultGroup = ElementTypeGroup.ViewTypeSection, Command = PostableCommand.Section },
+        new BureauKind { Id = "Elevation", Title = "Фасад", Plural = "Фасады", RibbonText = "Фасад", Icon = "belevation",
+            Tip = "Фасады и развёртки бюро PRIVAVEX: выберите тип — он станет типом по умолчанию, и начнётся постановка марки фасада.",
+            Items = d => ViewTypes(d, ViewFamily.Elevation),
+            DefaultGroup = ElementTypeGroup.ViewTypeElevation, Command = PostableCommand.Elevation },
+        new BureauKind { Id = "Level", Title = "Уровень", Plural = "Уровни", RibbonText = "Уровень", Icon = "blevel",
+            Tip = "Уровни бюро PRIVAVEX: выберите тип уровня — он станет типом по умолчанию, и начнётся построение уровня.",
+            Items = d => new FilteredElementCollector(d).OfCategory(BuiltInCategory.OST_Levels).WhereElementIsElementType(),
+            DefaultGroup = ElementTypeGroup.LevelType, Command = PostableCommand.Level },
+        new BureauKind { Id = "RoomTag", Title = "Марка помещения", Plural = "Марки помещений", RibbonText = "Марка\nпомещения", Icon = "broomtag",
+            Tip = "Марки помещений бюро PRIVAVEX: выберите марку — она станет маркой по умолчанию, и начнётся маркировка помещений.",
+            Items = d => Symbols(d, BuiltInCategory.OST_RoomTags),
+            DefaultCategory = BuiltInCategory.OST_RoomTags, Command = PostableCommand.TagRoom },
+        new BureauKind { Id = "Tags", Title = "Марки", Plural = "Марки", RibbonText = "Марки", Icon = "btags", CopyOnly = true,
+            Tip = "Марки бюро PRIVAVEX (двери, окна, стены, мебель…): отметьте нужные — они загрузятся в проект. То, что уже есть, не дублируется.",
+            Items = d => Symbols(d, TagCats) },
+        new BureauKind { Id = "Profiles", Title = "Профили", Plural = "Профили", RibbonText = "Профили", Icon = "bprofiles", CopyOnly = true,
+            Tip = "Профили бюро PRIVAVEX — плинтусы, карнизы, молдинги: отметьте нужные — они загрузятся в проект.",
+            Items = d => Symbols(d, BuiltInCategory.OST_ProfileFamilies) },
+        new BureauKind { Id = "Sheets", Title = "Листы бюро", Plural = "Листы", RibbonText = "Листы", Icon = "bsheets",
+            Tip = "Листы альбома бюро PRIVAVEX: зоны листа, штамп из шаблона бюро и виды проекта по местам.",
+            Custom = BureauSheets.Run },
+        new BureauKind { Id = "ViewTemplates", Title = "Шаблоны видов", Plural = "Шаблоны видов", RibbonText = "Шаблоны\nвидов", Icon = "bviewtemplates",
+            CopyOnly = true,
+            Tip = "Шаблоны видов бюро PRIVAVEX: отметьте нужные — они загрузятся в проект. То, что уже есть, не дублируется.",
+            Items = d => new FilteredElementCollector(d).OfClass(typeof(View)).Cast<View>().Where(v => v.IsTemplate) },
+        new BureauKind { Id = "TitleBlocks", Title = "Штампы", Plural = "Штампы", RibbonText = "Штампы", Icon = "btitleblocks", CopyOnly = true,
+            Tip = "Основные надписи (штампы) бюро PRIVAVEX: отметьте нужные — они загрузятся в проект. Листы со штампом — кнопкой «Листы».",
+            Items = d => Symbols(d, BuiltInCategory.OST_TitleBlocks) },
+    };
 
     static string FamiliesRoot => Path.Combine(LibraryTool.Root, "Семейства");
 

@@ -165,7 +165,7 @@ namespace PelvaLix.Tools
                     if (bb == null) continue;
                     // Candidates are searched across the whole project, not only the view, using
                     // the box of the first element plus a tolerance of 0.01 ft.
-                    var filter = new Autodesk.Revit.DB.BoundingBoxIntersectsFilter(new Outline(bb.Min, bb.Max), 0.01);
+                    var filter = new Autodesk.Revit.DB.BoundingBoxIntersectsFilter(new Autodesk.Revit.DB.Outline(bb.Min, bb.Max), 0.01);
                     var near = new FilteredElementCollector(doc).OfCategory(cb).WhereElementIsNotElementType()
                         .WherePasses(filter);
                     foreach (var b in near)

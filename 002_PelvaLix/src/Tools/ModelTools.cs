@@ -158,5 +158,10 @@ namespace PelvaLix.Tools
                 try { if (doc.GetElement(id) != null) { doc.Delete(id); n++; } } catch { }
             return n;
         }
+
+        // The ribbon's «Виды» tools that work on model elements.
+        public static void SectionByElement(UIApplication app) => ElementTools.SectionDialog(app.ActiveUIDocument);
+        public static void FindOnViews(UIApplication app) => ElementTools.FindOnViewsDialog(app.ActiveUIDocument);
+        public static void Explode(UIApplication app) => ExplodeTool.Start(app);
     }
 }

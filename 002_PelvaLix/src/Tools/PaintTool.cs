@@ -49,7 +49,7 @@ namespace PelvaLix.Tools
                             ? uidoc.Selection.PickObject(ObjectType.Element, new Paintable(doc), prompt)
                             : uidoc.Selection.PickObject(ObjectType.Face, prompt);
                     }
-                    catch (OperationCanceledException) { break; }
+                    catch (Autodesk.Revit.Exceptions.OperationCanceledException) { break; }
 
                     // Each pick is its own small, committed action so it stays individually reliable.
                     using (var t = new Transaction(doc, "Privavex: покраска"))

@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
+using PelvaLix.Presentation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +10,37 @@ namespace PelvaLix.Tools;
 
 public static class RevitHelpers
 {
-    public static long IdValue(ElementId id) => id.Value;
+    public static long IdValue(this ElementId id) => id.Value;
+
+    public static System.Globalization.CultureInfo RuCulture => PodBoardKit.Ru;
+    public static System.Globalization.CultureInfo Ru => PodBoardKit.Ru;
+    public static string M2(double m2) => DiaColor.M2(m2);
+    public static string UniqueViewName(Document doc, string name) => Kit.UniqueViewName(doc, name);
+    public static string SafeFileName(string name) => Kit.Safe(name);
+    public static bool TryNumber(string text, out double v) => ProfileEditor.TryNum(text, out v);
+
+    /// <summary>Есть ли в строке хоть один из фрагментов — без учёта регистра и «ё».</summary>
+    public static bool Has(this string s, params string[] keys) => keys.Any(k => BureauSheets.Norm(s).Contains(BureauSheets.Norm(k)));
+
+    /// <summary>Типы основных надписей документа.</summary>
+    public static List<FamilySymbol> TitleBlocks(Document doc) => new FilteredElementCollector(doc)
+        .OfCategory(BuiltInCategory.OST_TitleBlocks).WhereElementIsElementType().OfType<FamilySymbol>().ToList();
+
+    /// <summary>Сплошная заливка документа; null, если её нет.</summary>
+    public static FillPatternElement SolidFill(Document doc) => doc.GetElement(ColorStyleTool.SolidFill(doc)) as FillPatternElement;
+
+    /// <summary>Точка элемента: точка размещения, середина линии размещения или центр габарита; null, если нет ничего.</summary>
+    public static XYZ PointOf(Element e)
+    {
+        if (e.Location is LocationPoint lp) return lp.Point;
+        if (e.Location is LocationCurve lc) return lc.Curve.Evaluate(0.5, true);
+        var bb = e.get_BoundingBox(null);
+        return bb == null ? null : (bb.Min + bb.Max) / 2;
+    }
+
+    /// <summary>Транзакция без окон предупреждений Revit.</summary>
+    // The Revit stand-in's Transaction has no failure handling options, so there is nothing to set here.
+    public static void Quiet(this Transaction t) { }
 
     /// <summary>Выбранные виды (без листов и шаблонов); листы выбираются отдельно через SelectedOrAllSheets.
     /// Если ничего не выбрано и активный вид — не лист, добавляем активный вид.</summary>

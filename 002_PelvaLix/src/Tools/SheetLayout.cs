@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
-using PelvaLix.Core;
 using Color = System.Windows.Media.Color;
 
 namespace PelvaLix.Tools

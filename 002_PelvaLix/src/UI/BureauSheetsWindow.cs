@@ -35,6 +35,90 @@ namespace PelvaLix.UI
         public List<SheetLayout> Chosen { get; private set; }
         public bool AutoPlace { get; private set; }
 
+        /// <summary>
+        /// layouts — the album's sheets in album order; existing — the project's sheet names,
+        /// normalised by BureauSheets.Norm, so a card can show that its sheet is already there.
+        /// </summary>
+        public BureauSheetsWindow(IReadOnlyList<SheetLayout> layouts, ISet<string> existing)
+        {
+            _all = layouts;
+            _existing = existing;
+            Title = "PRIVAVEX · Листы бюро";
+            Width = 1140;
+            Height = Math.Min(860, SystemParameters.WorkArea.Height - 40);
+            MinWidth = 760; MinHeight = 520;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            Background = Light;
+            FontFamily = new FontFamily("SF Pro Display, Inter, Segoe UI Variable Display, Segoe UI");
+            FontSize = 13;
+            Icon = ImageHelper.Load("icon32.png");
+            KeyDown += OnKeyPressed;
+
+            var head = new StackPanel();
+            head.Children.Add(new TextBlock { Text = "PRIVAVEX · ОФОРМЛЕНИЕ БЮРО", FontSize = 11, Foreground = PrivavexForm.Gray2 });
+            head.Children.Add(new TextBlock { Text = "Листы альбома", FontSize = 30, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, Margin = new Thickness(0, 8, 0, 0) });
+            head.Children.Add(new TextBlock
+            {
+                Text = "Отметьте виды листов и нажмите «Создать листы». Двойной щелчок — сразу один лист. Всего " + _all.Count + ".",
+                FontSize = 12.5, Foreground = PrivavexForm.Gray2, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0)
+            });
+            var banner = new Border { Background = Brushes.Black, Padding = new Thickness(30, 18, 30, 20), Child = head };
+
+            _search = new TextBox { Style = PrivavexForm.FieldStyle(), Width = 320 };
+            _search.TextChanged += SearchChanged;
+            _count = new TextBlock { Foreground = PrivavexForm.Gray2, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 0, 0) };
+            var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(26, 14, 26, 0) };
+            bar.Children.Add(new TextBlock { Text = "Поиск", Foreground = Gray, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) });
+            bar.Children.Add(_search);
+            bar.Children.Add(_count);
+            _groups = new WrapPanel { Margin = new Thickness(26, 8, 26, 0) };
+
+            var top = new StackPanel();
+            top.Children.Add(banner);
+            top.Children.Add(bar);
+            top.Children.Add(_groups);
+
+            // Низ окна: раскладка видов, счётчик отмеченного и кнопки.
+            _auto = new CheckBox { Content = "Разложить существующие виды проекта по зонам", IsChecked = true, VerticalAlignment = VerticalAlignment.Center };
+            _picked = new TextBlock { Foreground = Gray, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0) };
+            _create = new Button { Content = "Создать листы", Padding = new Thickness(16, 7, 16, 7), Margin = new Thickness(10, 0, 0, 0),
+                Background = Ink, Foreground = Brushes.White, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
+            _create.Click += CreateClick;
+            var cancel = new Button { Content = "Отмена", Padding = new Thickness(12, 7, 12, 7), Margin = new Thickness(10, 0, 0, 0),
+                Background = Brushes.White, BorderBrush = LineBrush, Cursor = Cursors.Hand };
+            cancel.Click += CancelClick;
+            var all = new Button { Content = "Отметить показанные", Padding = new Thickness(12, 7, 12, 7),
+                Background = Brushes.White, BorderBrush = LineBrush, Cursor = Cursors.Hand };
+            all.Click += SelectVisible;
+            var clear = new Button { Content = "Снять отметки", Padding = new Thickness(12, 7, 12, 7), Margin = new Thickness(10, 0, 0, 0),
+                Background = Brushes.White, BorderBrush = LineBrush, Cursor = Cursors.Hand };
+            clear.Click += ClearTicks;
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+            buttons.Children.Add(all);
+            buttons.Children.Add(clear);
+            buttons.Children.Add(cancel);
+            buttons.Children.Add(_create);
+            var bottom = new DockPanel { Margin = new Thickness(26, 10, 26, 14) };
+            DockPanel.SetDock(buttons, Dock.Right);
+            bottom.Children.Add(buttons);
+            var left = new StackPanel { Orientation = Orientation.Horizontal };
+            left.Children.Add(_auto);
+            left.Children.Add(_picked);
+            bottom.Children.Add(left);
+
+            _cards = new WrapPanel { Margin = new Thickness(20, 6, 20, 20) };
+            var root = new DockPanel();
+            DockPanel.SetDock(top, Dock.Top);
+            DockPanel.SetDock(bottom, Dock.Bottom);
+            root.Children.Add(top);
+            root.Children.Add(bottom);
+            // As the last child, the scroll area takes all the height between the header and the buttons.
+            root.Children.Add(new ScrollViewer { Content = _cards, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+            Content = root;
+
+            Loaded += OnLoaded;
+        }
+
         void Finish(List<SheetLayout> chosen)
         {
             // An empty choice keeps the window open. Chosen stays null until a real choice is

@@ -50,7 +50,7 @@ internal sealed class ColorStyleWindow : Window
         Background = Light;
         FontFamily = new FontFamily("SF Pro Display, Inter, Segoe UI Variable Display, Segoe UI");
         FontSize = 13;
-        Icon = Helpers.ImageHelper.Load("icon32.png");
+        Icon = ImageHelper.Load("icon32.png");
         KeyDown += (s, e) => { if (e.Key == Key.Escape) Close(); };
 
         // Presets come first and custom palettes follow, so this order sets the card order and the
@@ -69,7 +69,7 @@ internal sealed class ColorStyleWindow : Window
         var hero = new StackPanel();
         hero.Children.Add(new TextBlock { Text = "PELVALIX · ГРАФИКА", FontSize = 11, Foreground = PrivavexForm.Gray2 });
         var title = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
-        var logo = new Image { Source = Helpers.ImageHelper.LogoOnDark(), Height = 30, VerticalAlignment = VerticalAlignment.Center };
+        var logo = new Image { Source = ImageHelper.LogoOnDark(), Height = 30, VerticalAlignment = VerticalAlignment.Center };
         DockPanel.SetDock(logo, Dock.Left);
         title.Children.Add(logo);
         title.Children.Add(new TextBlock { Text = "Цвет и стилистика", FontSize = 34, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White });

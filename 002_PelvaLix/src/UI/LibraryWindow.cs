@@ -58,7 +58,7 @@ internal sealed class LibraryWindow : Window
         MinHeight = 520;
         Background = PrivavexForm.Light;
         FontFamily = new System.Windows.Media.FontFamily("SF Pro Display, Inter, Segoe UI Variable Display, Segoe UI");
-        Icon = Tools.ImageHelper.Load("icon32.png");
+        Icon = ImageHelper.Load("icon32.png");
         // Closing by Esc leaves both Request and Paint null.
         KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Escape) Close(); };
 

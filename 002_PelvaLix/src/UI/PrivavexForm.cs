@@ -170,7 +170,7 @@ public class PrivavexForm : Window
     }
 
     // Круглые цветовые кружки для выбора палитры — только цвет, без надписей. null = «не менять».
-    public Func<string> AddSwatches(string label, string[] colors, string initial)
+    public Func<string> AddSwatches(string label, string[] colors, string initial = null)
     {
         // The returned delegate reads this variable when it is invoked, so it gives the latest
         // click, not the initial value. A null entry, or an initial value that matches no dot,
@@ -222,7 +222,7 @@ public class PrivavexForm : Window
     // Список флажков внутри компактной, прокручиваемой области — для длинных списков
     // (15+ панелей и т.п.): выделяешь нужные, а не перебираешь кнопками.
     public List<CheckBox> AddChecks(string label, IEnumerable<string> items, bool isChecked = true,
-                                    double height = 150)
+                                    double listHeight = 150)
     {
         var stack = new StackPanel { Margin = new Thickness(8, 6, 8, 6) };
         var result = new List<CheckBox>();
@@ -235,7 +235,7 @@ public class PrivavexForm : Window
             stack.Children.Add(check);
         }
         // MaxHeight rather than Height lets a short list shrink to fit, while a long one scrolls.
-        var scroll = new ScrollViewer { Content = stack, MaxHeight = height,
+        var scroll = new ScrollViewer { Content = stack, MaxHeight = listHeight,
                                         VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                                         Background = Light };
         AddLabeled(label, scroll);
@@ -332,16 +332,16 @@ public class PrivavexForm : Window
     // ------------------- цвета (построчный парсинг, без цветовых библиотек)
 
     public static SolidColorBrush Hex(string hex) =>
-        new(System.Windows.Media.Color.FromRgb(Convert.ToByte(hex.Substring(0,2),16),
-                   Convert.ToByte(hex.Substring(2,2),16), Convert.ToByte(hex.Substring(4,2),16)));
+        new(System.Windows.Media.Color.FromRgb(Convert.ToByte(hex.TrimStart('#').Substring(0,2),16),
+                   Convert.ToByte(hex.TrimStart('#').Substring(2,2),16), Convert.ToByte(hex.TrimStart('#').Substring(4,2),16)));
 
     /// <summary>
     /// Null maps to null, the «не менять» (no change) swatch value. Otherwise the same six-digit
-    /// hex without '#' as Hex is expected: "0071E3" becomes 0, 113, 227.
+    /// hex as Hex is expected, with or without a leading '#': "0071E3" becomes 0, 113, 227.
     /// </summary>
     public static Autodesk.Revit.DB.Color ToRevit(string? hex) =>
-        hex == null ? null : new Autodesk.Revit.DB.Color(Convert.ToByte(hex.Substring(0,2),16),
-                                           Convert.ToByte(hex.Substring(2,2),16), Convert.ToByte(hex.Substring(4,2),16));
+        hex == null ? null : new Autodesk.Revit.DB.Color(Convert.ToByte(hex.TrimStart('#').Substring(0,2),16),
+                                           Convert.ToByte(hex.TrimStart('#').Substring(2,2),16), Convert.ToByte(hex.TrimStart('#').Substring(4,2),16));
 
     // ------------------- внутреннее
 
@@ -378,7 +378,7 @@ public class PrivavexForm : Window
         "</Border></ControlTemplate></Setter.Value></Setter></Style>");
 
     // Кнопки иначе: штатный вид Revit ломает макет. round=true — круглая (кнопка закрытия).
-    internal static Style PillStyle(string bg, string hover, string fg, int size, bool round)
+    internal static Style PillStyle(string bg, string hover, string fg, int size = 0, bool round = false)
     {
         // The key is plain concatenation. For example ("F5F5F7", "E8E8ED", "1D1D1F", 0, false)
         // gives "F5F5F7E8E8ED1D1D1F0False".

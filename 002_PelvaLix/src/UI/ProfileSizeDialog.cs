@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using PelvaLix.Tools;
 
 namespace PelvaLix.UI
@@ -62,7 +63,7 @@ namespace PelvaLix.UI
             _wall = src.Kind == ProfileKind.Base && !_multi;
 
             // Габарит: у комплекта — по всем его деталям, у одиночного профиля — по его сечению.
-            var size = _multi ? ProfileComposites.Bounds(src)
+            (double X0, double X1, double Y0, double Y1) size = _multi ? ProfileComposites.Bounds(src)
                               : ProfileEditor.Measure(src.Shape, src.Kind);
             // The 0.5 mm floor keeps _w0/_h0 and the later divisions by _h0, _w0 and _ratio finite
             // for a flat or empty section.
@@ -200,7 +201,7 @@ namespace PelvaLix.UI
         {
             v = Math.Max(1.0, Math.Min(v, 1000));
             var key = _src.Keys[i];
-            var b = ProfileComposites.Bounds(_src);
+            (double X0, double X1, double Y0, double Y1) b = ProfileComposites.Bounds(_src);
             double lo = Math.Min(key.A, key.B), hi = Math.Max(key.A, key.B);
             double over = key.AlongX
                 ? Math.Max(0, Math.Min(hi, b.X1) - Math.Max(lo, b.X0))

@@ -1,2 +1,0 @@
-// Stand-in for the Revit API.
-namespace Autodesk.Revit.DB { }
