@@ -45,6 +45,8 @@ namespace PelvaLix
 
         public Result OnStartup(UIControlledApplication app)
         {
+            // zxing.dll (QR codes of «Подача») travels inside PelvaLix.dll: the installer puts PelvaLix.dll alone.
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => new AssemblyName(e.Name).Name != "zxing" ? null : Embedded("zxing.dll");
             app.CreateRibbonTab(Tab);
             // Every PushButtonData points at this path, so it must be set before the first button
             // is built.
@@ -288,6 +290,14 @@ namespace PelvaLix
             {
                 return "dark";   // старые версии Revit без UIThemeManager
             }
+        }
+
+        static Assembly Embedded(string name)
+        {
+            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PelvaLix.Resources." + name);
+            using var bytes = new System.IO.MemoryStream();
+            stream.CopyTo(bytes);
+            return Assembly.Load(bytes.ToArray());
         }
 
         public Result OnShutdown(UIControlledApplication app)

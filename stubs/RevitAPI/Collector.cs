@@ -15,7 +15,7 @@ namespace Autodesk.Revit.DB
             View view = document.GetElement(viewId) as View;
             bool ownOnly = view == null || view is ViewSheet || view is ViewDrafting || view is ViewSchedule;
             _tests.Add(e => e.OwnerViewId == viewId
-                || (!ownOnly && !e.ViewSpecific && e.Category != null && !(e is ElementType) && !(e is View)));
+                || (!ownOnly && !e.ViewSpecific && e.Category != null && !(e is ElementType) && !(e is View) && !view.IsElementHidden(e)));
         }
 
         public FilteredElementCollector(Document document, ICollection<ElementId> elementIds) : this(document)

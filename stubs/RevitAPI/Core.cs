@@ -39,7 +39,7 @@ namespace Autodesk.Revit.DB
         ROOM_NAME = -1006901, SCHEDULE_LEVEL_PARAM = -1002064, SHEET_HEIGHT = -1007701, SHEET_WIDTH = -1007702,
         TEXT_BACKGROUND = -1003003, TEXT_BOX_VISIBILITY = -1003004, TEXT_FONT = -1003005, TEXT_SHOW_BORDER = -1003006,
         TEXT_SIZE = -1003007, TEXT_STYLE_BOLD = -1003008, TEXT_STYLE_ITALIC = -1003009, TEXT_STYLE_UNDERLINE = -1003010,
-        TEXT_WIDTH_SCALE = -1003011, VIEWER_ANNOTATION_CROP_ACTIVE = -1153008, VIEWER_SHOW_SHADOWS = -1153009,
+        TEXT_WIDTH_SCALE = -1003011, VIEWER_ANNOTATION_CROP_ACTIVE = -1153008, VIEWER_SHOW_SHADOWS = -1005132,
         VIEWER_UNDERLAY_ID = -1153010, VIEWPORT_ATTR_SHOW_LABEL = -1153011, VIEWPORT_ATTR_SHOW_TITLE = -1153012,
         VIEWPORT_SHEET_NAME = -1153013, VIEWPORT_SHEET_NUMBER = -1153014, ROOM_NUMBER = -1006900, ROOM_FINISH_FLOOR = -1006902,
         ROOM_FINISH_WALL = -1006903, ROOM_FINISH_CEILING = -1006904, WALL_ATTR_ROOM_BOUNDING = -1001526
@@ -231,7 +231,7 @@ namespace Autodesk.Revit.DB
             if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
             _status = status;
             _document.OpenTransactions--;
-            if (status == TransactionStatus.Committed) _document.RaiseDocumentChanged(Name);
+            if (status == TransactionStatus.Committed) { ProcessFailures(_document); _document.RaiseDocumentChanged(Name); }
             return _status;
         }
 

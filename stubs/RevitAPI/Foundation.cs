@@ -176,8 +176,8 @@ public partial class Document
         var deleted = new List<ElementId>();
         if (id == null || !_elements.Remove(id, out Element element)) return deleted;
         deleted.Add(id);
-        // Elements hosted by or owned by the deleted one go with it (views with their sheet content, etc.).
-        foreach (Element dependent in _elements.Values.Where(e => e.OwnerViewId == id).ToList())
+        // Elements owned by the deleted one go with it (views with their content), and a view's viewport with the view.
+        foreach (Element dependent in _elements.Values.Where(e => e.OwnerViewId == id || (e is Viewport vp && vp.ViewId == id)).ToList())
             deleted.AddRange(Delete(dependent.Id));
         element.Document = null;
         return deleted;

@@ -124,14 +124,14 @@ public class BureauTests
         var (_, doc) = Project();
         var plan = new ViewPlan(doc) { Name = "План 1 этажа" };
         var type = Symbol(doc, BuiltInCategory.OST_Doors, "Дверь", "900");
+        Symbol(doc, BuiltInCategory.OST_DoorTags, "Марка двери", "1");
         FamilyInstance Door(double x) => new FamilyInstance(doc, type) { Location = new LocationPoint(new XYZ(x, 0, 0)) };
         FamilyInstance tagged = Door(0), free = Door(5);
         new FamilyInstance(doc, Symbol(doc, BuiltInCategory.OST_Furniture, "Стул", "1")) { Location = new LocationPoint(XYZ.Zero) };
         using (var t = new Transaction(doc, "tag"))
         {
             t.Start();
-            IndependentTag.Create(doc, plan.Id, new Reference(tagged), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, XYZ.Zero)
-                .Category = Category.GetCategory(doc, BuiltInCategory.OST_DoorTags);
+            IndependentTag.Create(doc, plan.Id, new Reference(tagged), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, XYZ.Zero);
             t.Commit();
         }
         var cats = AnnotateTools.Categories(doc, plan);

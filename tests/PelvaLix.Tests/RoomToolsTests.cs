@@ -38,9 +38,7 @@ public class RoomToolsTests
 
     Room Placed(string number, string name, double x, double y)
     {
-        var room = new Room(_doc) { Number = number, Name = name, LevelId = _level.Id, Location = new LocationPoint(new XYZ(x, y, 0)) };
-        room.AddParameter(BuiltInParameter.ROOM_NUMBER, StorageType.String, number);   // как у помещений Revit
-        return room;
+        return new Room(_doc) { Number = number, Name = name, LevelId = _level.Id, Location = new LocationPoint(new XYZ(x, y, 0)) };
     }
 
     List<Wall> Finishes() => _doc.Elements.OfType<Wall>().Where(w => w.TypeId == _finish.Id).ToList();

@@ -38,9 +38,19 @@ public static class RevitHelpers
         return bb == null ? null : (bb.Min + bb.Max) / 2;
     }
 
-    /// <summary>Транзакция без окон предупреждений Revit.</summary>
-    // The Revit stand-in's Transaction has no failure handling options, so there is nothing to set here.
-    public static void Quiet(this Transaction t) { }
+    /// <summary>Транзакция без окон предупреждений Revit: предупреждения снимаются при фиксации, ошибки остаются.</summary>
+    public static void Quiet(this Transaction t) =>
+        t.SetFailureHandlingOptions(t.GetFailureHandlingOptions().SetFailuresPreprocessor(new WarningSwallower()));
+
+    sealed class WarningSwallower : IFailuresPreprocessor
+    {
+        public FailureProcessingResult PreprocessFailures(FailuresAccessor failures)
+        {
+            foreach (FailureMessageAccessor f in failures.GetFailureMessages())
+                if (f.GetSeverity() == FailureSeverity.Warning) failures.DeleteWarning(f);
+            return FailureProcessingResult.Continue;
+        }
+    }
 
     /// <summary>Выбранные виды (без листов и шаблонов); листы выбираются отдельно через SelectedOrAllSheets.
     /// Если ничего не выбрано и активный вид — не лист, добавляем активный вид.</summary>
