@@ -332,7 +332,7 @@ static class BureauArch
     public static bool InProject(Document doc, BureauItem item) =>
         item.File != null ? FamilyByName(doc, item.Key) != null : FindInProject(doc, item.Element) != null;
 
-    sealed class KeepDestination : IDuplicateTypeNamesHandler
+    internal sealed class KeepDestination : IDuplicateTypeNamesHandler
     {
         /// <summary>
         /// When copied elements bring type names the project already has, the project's own types

@@ -100,7 +100,7 @@ namespace PelvaLix.Tools
                 t.Start();
                 RevitHelpers.Quiet(t);
                 var options = new CopyPasteOptions();
-                options.SetDuplicateTypeNamesHandler(new KeepDestination());
+                options.SetDuplicateTypeNamesHandler(new BureauArch.KeepDestination());
                 ElementTransformUtils.CopyElements(lib, new List<ElementId> { source.Id }, doc, Transform.Identity, options);
                 t.Commit();
             }
@@ -120,12 +120,6 @@ namespace PelvaLix.Tools
             foreach (Document open in app.Documents)
                 if (string.Equals(open.PathName, path, StringComparison.OrdinalIgnoreCase)) return open;
             return app.OpenDocumentFile(path);
-        }
-
-        sealed class KeepDestination : IDuplicateTypeNamesHandler
-        {
-            /// <summary>Совпавшие по имени типы берутся из проекта.</summary>
-            public DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args) => DuplicateTypeAction.UseDestinationTypes;
         }
     }
 }

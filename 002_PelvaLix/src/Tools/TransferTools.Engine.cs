@@ -51,7 +51,7 @@ namespace PelvaLix.Tools
                 return "Переносить нечего: в «" + source.Title + "» нет отмеченного" + (filter.Length > 0 ? " с «" + filter + "» в имени" : "") + ".";
 
             var options = new CopyPasteOptions();
-            options.SetDuplicateTypeNamesHandler(new KeepDestination());
+            options.SetDuplicateTypeNamesHandler(new BureauArch.KeepDestination());
             var lines = new List<string>();
             using (var t = new Transaction(target, "PRIVAVEX: перенос из проекта"))
             {
@@ -118,11 +118,5 @@ namespace PelvaLix.Tools
         private static View Counterpart(Document doc, View view)
             => new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
                 .FirstOrDefault(v => !v.IsTemplate && v.ViewType == view.ViewType && v.Name == view.Name);
-
-        private sealed class KeepDestination : IDuplicateTypeNamesHandler
-        {
-            /// Совпавшие по имени типы берутся из проекта.
-            public DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args) => DuplicateTypeAction.UseDestinationTypes;
-        }
     }
 }
