@@ -6,11 +6,14 @@ using Xunit;
 
 namespace PelvaLix.Tests;
 
-/// <summary>The bureau tests lay files in LibraryTool.Root, which the library tests also lay and remove: they run alone.</summary>
-[CollectionDefinition("Bureau", DisableParallelization = true)]
-public class BureauCollection { }
+/// <summary>
+/// The bureau and library tests lay files in LibraryTool.Root and remove them: they run alone, so that no other
+/// test (the moodboard's materials) meets a half-laid library.
+/// </summary>
+[CollectionDefinition("LibraryFolder", DisableParallelization = true)]
+public class LibraryFolderCollection { }
 
-[Collection("Bureau")]
+[Collection("LibraryFolder")]
 public class BureauTests
 {
     static (UIApplication Ui, Document Doc) Project()

@@ -26,6 +26,7 @@ public sealed class LibraryFolder : IDisposable
     public void Dispose() { if (_made != null) Directory.Delete(_made, true); }
 }
 
+[Collection("LibraryFolder")]
 public class LibraryTests(LibraryFolder lib) : IClassFixture<LibraryFolder>
 {
     /// <summary>A project open in a new application, with the library documents registered for their paths.</summary>
