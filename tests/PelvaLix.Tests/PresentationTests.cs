@@ -84,6 +84,7 @@ public class PresentationTests : IDisposable
     {
         var stops = SeriesStoryboard.Route(m.Doc, 6);
         Assert.Equal(new[] { "Прихожая", "Гостиная", "Спальня" }, stops.Select(s => s.Room.Name));
+        Assert.Equal("из «Прихожая» · 24,0 м²", stops[1].Caption);
 
         var views = SeriesStoryboard.MakeCameras(m.Doc, stops, DisplayStyle.Realistic, out _);
         Assert.Equal(3, views.Count);

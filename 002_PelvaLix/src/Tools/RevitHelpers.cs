@@ -14,7 +14,8 @@ public static class RevitHelpers
 
     public static System.Globalization.CultureInfo RuCulture => PodBoardKit.Ru;
     public static System.Globalization.CultureInfo Ru => PodBoardKit.Ru;
-    public static string M2(double m2) => DiaColor.M2(m2);
+    /// <summary>Площадь Revit (кв. футы) в м², «0,0».</summary>
+    public static string M2(double ft2) => DiaColor.M2(ft2 * 0.09290304);
     public static string UniqueViewName(Document doc, string name) => Kit.UniqueViewName(doc, name);
     public static string SafeFileName(string name) => Kit.Safe(name);
     public static bool TryNumber(string text, out double v) => ProfileEditor.TryNum(text, out v);
