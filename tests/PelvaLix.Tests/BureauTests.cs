@@ -94,6 +94,8 @@ public class BureauTests
         Assert.All(zones, z => Assert.NotEmpty(z.Match.Types));
         Assert.Contains(ViewType.FloorPlan, zones.First(z => z.Kind == ZoneKind.Plan).Match.Types);
         Assert.True(zones.First(z => z.Kind == ZoneKind.Table).Match.Schedule);
+        // The cover looks for the title frame first.
+        Assert.Equal("титульник|а3", BureauSheets.Layouts.Single(l => l.Id == "title").Frames[0]);
     }
 
     [Fact]

@@ -129,6 +129,14 @@ public class LibraryTests(LibraryFolder lib) : IClassFixture<LibraryFolder>
     }
 
     [Fact]
+    public void StylesTagLibraryFamiliesWithOrWithoutTheBrandPrefix()
+    {
+        var items = new List<LibItem> { new() { Kind = "Семейства", Name = "PRIVAVEX Дверь скрытая 900" }, new() { Kind = "Семейства", Name = "NY Дверь скрытая 800" } };
+        StyleCatalog.Tag(items);
+        Assert.All(items, i => Assert.Contains("Минимализм", i.Styles));
+    }
+
+    [Fact]
     public void PremiumProfileGroupsStayHiddenWhileTheLicenceRefuses()
     {
         Assert.Contains(ProfileCatalog.All, d => d.Group.StartsWith("Премиум"));

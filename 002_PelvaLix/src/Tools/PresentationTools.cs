@@ -15,7 +15,7 @@ internal enum ZoneKind { Plan, Elevation, Section, Table, Legend, Render, Image,
 internal enum LogoPlace { ReplaceExisting, TopRight, TopLeft, BottomLeft, Center, StampCell }
 internal enum PartMat { Body, Band, Gkl, Oak, Metal, Brass, Led, Diffuser, None }
 
-internal enum FrameKind { Column, NoColumn, Title, TitleA3, Portrait }
+internal enum FrameKind { Column, NoColumn, Title, TitleA3 = Title, Portrait }
 
 /// <summary>
 /// PlanStyle runs from Measure as 0 to Key as 9 in declared order.

@@ -121,7 +121,7 @@ namespace PelvaLix.Tools
                         match = s.Families.Any(p => p.StartsWith("@")
                             ? it.Group == p.Substring(1)
                             : it.Name.StartsWith(p, System.StringComparison.OrdinalIgnoreCase)
-                              || ("NY " + (it.Name.StartsWith("PRIVAVEX ") ? it.Name.Substring(6) : it.Name))
+                              || ("NY " + (it.Name.StartsWith("PRIVAVEX ") ? it.Name.Substring("PRIVAVEX ".Length) : it.Name))
                                   .StartsWith(p, System.StringComparison.OrdinalIgnoreCase));
                     else continue;   // профили — через реальные типы ProfileCatalog ниже
                     // The duplicate check lets Tag run again on the same items without repeating
