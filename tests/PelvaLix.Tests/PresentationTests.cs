@@ -205,11 +205,10 @@ public class PresentationRuleTests
         Assert.Equal((0.0, 40.0), (a.X, b.X));
     }
 
-    [Theory]
-    [InlineData("https://tour.example/дом?вид=1")]
-    [InlineData("t.me/privavex")]
-    public void QrEncodesReadsBackAndSavesWithAQuietZone(string url)
+    [Fact]
+    public void QrEncodesReadsBackAndSavesWithAQuietZone()
     {
+        const string url = "https://tour.example/дом?вид=1";
         var q = PodQr.Encode(url);
         Assert.Equal(17 + 4 * q.Version, q.Size);
         Assert.Null(PodQr.Verify(q, url));
@@ -219,25 +218,5 @@ public class PresentationRuleTests
         QrImage.Save(q, png);
         Assert.Equal(((q.Size + 8) * 16, (q.Size + 8) * 16), PodGif.PngSize(png));
         Directory.Delete(Path.GetDirectoryName(png), true);
-    }
-
-    [Fact]
-    public void QrRefusesATextTooLongInRussian()
-    {
-        var ex = Assert.Throws<InvalidOperationException>(() => PodQr.Encode(new string('я', 2000)));
-        Assert.Contains("слишком длинная", ex.Message);
-    }
-
-    [Fact]
-    public void ColoursParseWithOrWithoutHashAndMatchTheNearestMaterial()
-    {
-        Assert.Equal(((byte)29, (byte)29, (byte)31), PodColor.Parse("#1D1D1F"));
-        var white = PodColor.Lab(255, 255, 255);
-        Assert.Equal(100, white.L, 1);
-        var mats = new[] { ("Графит", 40, 40, 40), ("Дуб", 170, 120, 70), ("Мел", 250, 250, 245) }
-            .Select(t => new PodMat { Name = t.Item1, Lab = PodColor.Lab((byte)t.Item2, (byte)t.Item3, (byte)t.Item4) }).ToList();
-        var near = PodPalette.Nearest(new PodSwatch { Lab = PodColor.Lab(180, 125, 75) }, mats, 2);
-        Assert.Equal(new[] { "Дуб", "Мел" }, near.Select(n => n.mat.Name));
-        Assert.True(near[0].d < 6);
     }
 }

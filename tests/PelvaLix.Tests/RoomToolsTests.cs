@@ -44,7 +44,7 @@ public class RoomToolsTests
     List<Wall> Finishes() => _doc.Elements.OfType<Wall>().Where(w => w.TypeId == _finish.Id).ToList();
 
     [Fact]
-    public void WallFinish_lines_each_wall_inside_the_room_and_skips_separation_lines()
+    public void WallFinishLinesEachWallInsideTheRoomAndSkipsSeparationLines()
     {
         var room = Rect("101", "Кухня", 0, 0, 10, 8, lineOnTop: true);
 
@@ -60,7 +60,7 @@ public class RoomToolsTests
     }
 
     [Fact]
-    public void WallFinish_refuses_without_rooms_or_wall_type()
+    public void WallFinishRefusesWithoutRoomsOrWallType()
     {
         var room = Rect("101", "Кухня", 0, 0, 10, 8);
         Assert.Equal(RoomTools.NoRooms, RoomTools.MakeWallFinish(_doc, new Room[0], _finish.Id));
@@ -69,7 +69,7 @@ public class RoomToolsTests
     }
 
     [Fact]
-    public void RoomElevations_make_one_view_per_wall_facing_it_from_inside()
+    public void RoomElevationsMakeOneViewPerWallFacingItFromInside()
     {
         var room = Rect("101", "Кухня", 0, 0, 10, 8);
 
@@ -88,7 +88,7 @@ public class RoomToolsTests
     }
 
     [Fact]
-    public void FinishSchedule_lists_rooms_with_floor_wall_and_ceiling_finish_by_number()
+    public void FinishScheduleListsRoomsWithFloorWallAndCeilingFinishByNumber()
     {
         Assert.Equal(RoomTools.NoRoomsInProject, RoomTools.MakeFinishSchedule(_doc, out var none));
         Assert.Null(none);
@@ -109,7 +109,7 @@ public class RoomToolsTests
     }
 
     [Fact]
-    public void NumberRooms_numbers_in_reading_order_and_refuses_a_number_held_elsewhere()
+    public void NumberRoomsNumbersInReadingOrderAndRefusesANumberHeldElsewhere()
     {
         var bottom = Placed("1", "Ванная", 1, 0);
         var right = Placed("2", "Спальня", 20, 10);
@@ -125,7 +125,7 @@ public class RoomToolsTests
     }
 
     [Fact]
-    public void CheckRooms_reports_unplaced_unenclosed_redundant_and_unnamed_rooms()
+    public void CheckRoomsReportsUnplacedUnenclosedRedundantAndUnnamedRooms()
     {
         Assert.Equal(RoomTools.NoRoomsInProject, RoomTools.Check(_doc));
         Rect("101", "Кухня", 0, 0, 10, 8);
