@@ -30,7 +30,7 @@ public class BureauTests
     static T[] All<T>(Document doc) where T : Element => doc.Elements.OfType<T>().ToArray();
 
     [Fact]
-    public void ArchKindsBringFromTheBureauTemplate_FamiliesAndWallsArePlaced_TagsOnlyCopied()
+    public void ArchKindsBringFromTheBureauTemplateFamiliesAndWallsArePlacedTagsOnlyCopied()
     {
         string made = null;
         for (string d = LibraryTool.Root; d != null && !Directory.Exists(d); d = Path.GetDirectoryName(d)) made = d;
