@@ -25,6 +25,24 @@ namespace PelvaLix.Presentation.PodCore
             Modules = modules;
             Size = modules.GetLength(0);
         }
+
+        /// <summary>
+        /// Пиксели кода в оттенках серого: scale пикселей на модуль и белое поле в 4 модуля, сторона (Size + 8) · scale.
+        /// </summary>
+        public byte[] Gray(int scale, out int side)
+        {
+            int n = Size;
+            side = (n + 8) * scale;
+            var px = new byte[side * side];
+            for (int y = 0; y < side; y++)
+                for (int x = 0; x < side; x++)
+                {
+                    int mx = x / scale - 4, my = y / scale - 4;
+                    bool dark = mx >= 0 && my >= 0 && mx < n && my < n && Modules[mx, my];
+                    px[y * side + x] = (byte)(dark ? 0 : 255);
+                }
+            return px;
+        }
     }
 
     /// <summary>Кодирование ссылки в QR (UTF-8, коррекция M) и самопроверка чтением.</summary>
@@ -58,16 +76,7 @@ namespace PelvaLix.Presentation.PodCore
             if (code == null) return "кода нет";
             if (code.Size != 17 + 4 * code.Version) return "размер " + code.Size + " не подходит к версии " + code.Version;
             // Рисуем код по 4 пикселя на модуль с белым полем в 4 модуля и читаем его.
-            const int s = 4;
-            int n = code.Size, w = (n + 8) * s;
-            var px = new byte[w * w];
-            for (int y = 0; y < w; y++)
-                for (int x = 0; x < w; x++)
-                {
-                    int mx = x / s - 4, my = y / s - 4;
-                    bool dark = mx >= 0 && my >= 0 && mx < n && my < n && code.Modules[mx, my];
-                    px[y * w + x] = (byte)(dark ? 0 : 255);
-                }
+            var px = code.Gray(4, out int w);
             Result r;
             try
             {

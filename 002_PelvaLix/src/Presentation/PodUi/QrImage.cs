@@ -16,25 +16,10 @@ namespace PelvaLix.Presentation.PodUi
         /// <summary>Пикселей на модуль в PNG для листа: при печати 25–80 мм модули остаются резкими.</summary>
         const int FilePx = 16;
 
-        static byte[] Gray(PodQrCode code, int scale, out int side)
-        {
-            int n = code.Size;
-            side = (n + 8) * scale;
-            var px = new byte[side * side];
-            for (int y = 0; y < side; y++)
-                for (int x = 0; x < side; x++)
-                {
-                    int mx = x / scale - 4, my = y / scale - 4;
-                    bool dark = mx >= 0 && my >= 0 && mx < n && my < n && code.Modules[mx, my];
-                    px[y * side + x] = (byte)(dark ? 0 : 255);
-                }
-            return px;
-        }
-
         /// <summary>Сохраняет PNG (8 бит, оттенки серого); папку создаёт, если её нет.</summary>
         public static void Save(PodQrCode code, string pngPath)
         {
-            var px = Gray(code, FilePx, out int side);
+            var px = code.Gray(FilePx, out int side);
             var dir = Path.GetDirectoryName(pngPath);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
 
@@ -64,7 +49,7 @@ namespace PelvaLix.Presentation.PodUi
         /// <summary>WPF-картинка для превью: scale пикселей на модуль.</summary>
         public static BitmapSource Bitmap(PodQrCode code, int scale)
         {
-            var px = Gray(code, Math.Max(1, scale), out int side);
+            var px = code.Gray(Math.Max(1, scale), out int side);
             var bmp = BitmapSource.Create(side, side, 96, 96, PixelFormats.Gray8, null, px, side);
             bmp.Freeze();
             return bmp;
