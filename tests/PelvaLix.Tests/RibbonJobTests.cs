@@ -211,6 +211,8 @@ public class RibbonJobTests
         Assert.Equal(Rgb(ExplodeSession.Palette[1]), Rgb(view.GetElementOverrides(wall.Id).SurfaceForegroundPatternColor));
         session.Apply(2);
         Near(1.8 * 3 / 0.3048, Moved(wall).Z);
+        new ViewSheet(doc).SheetNumber = "ВС-1";
+        Assert.Equal("ВС-2", session.ToSheet().SheetNumber);
     }
 
     [Fact]

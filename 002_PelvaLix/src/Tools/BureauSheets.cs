@@ -449,8 +449,8 @@ namespace PelvaLix.Tools
         /// the shorter prefix, and continues it. For example, "А-01", "А-02" and "3" give prefix
         /// "А-", last number 2 and width 2, so the result is "А-03". Trailing digits are
         /// zero-padded only if some number in the series has a leading zero: "5" and "12" give
-        /// "13". A sheet that was just created is already in the list, so its automatic number is
-        /// skipped.
+        /// "13". It is called before the new sheet is created, so that sheet's automatic number is
+        /// not in the list.
         /// </summary>
         private static string NextNumber(Document doc, bool title)
         {
@@ -593,11 +593,11 @@ namespace PelvaLix.Tools
                             if (blockId != ElementId.InvalidElementId && doc.GetElement(blockId) is FamilySymbol symbol && !symbol.IsActive)
                                 symbol.Activate();
 
-                            sheet = ViewSheet.Create(doc, blockId);
-                            // The number is computed after Create so the new sheet's own automatic
-                            // number counts as taken. If assigning it throws, the report shows
-                            // whatever number Revit kept.
+                            // The number is computed before Create so the new sheet's own automatic
+                            // number does not count as taken. If assigning it throws, the report
+                            // shows whatever number Revit kept.
                             number = NextNumber(doc, layout.Id == "title");
+                            sheet = ViewSheet.Create(doc, blockId);
                             try { sheet.SheetNumber = number; } catch { number = sheet.SheetNumber; }
                             try { sheet.Name = layout.SheetName; } catch { }
                             // Regenerates so that AreaOf can read the title block's bounding box.

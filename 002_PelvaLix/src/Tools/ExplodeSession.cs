@@ -316,9 +316,10 @@ namespace PelvaLix.Tools
             {
                 t.Start(); RevitHelpers.Quiet(t);
                 var tb = RevitHelpers.TitleBlocks(Doc).FirstOrDefault();
+                string number = UniqueNumber("ВС-");
                 var sheet = ViewSheet.Create(Doc, tb?.Id ?? ElementId.InvalidElementId);
                 sheet.Name = "Взрыв-схема";
-                sheet.SheetNumber = UniqueNumber("ВС-");
+                sheet.SheetNumber = number;
                 Doc.Regenerate();
 
                 // Defaults to A3 landscape, in feet, when there is no title block to measure.
