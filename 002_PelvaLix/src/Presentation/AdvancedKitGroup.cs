@@ -180,6 +180,7 @@ namespace PelvaLix.Presentation
             form.AddSecondary("Разобрать палитру", () =>
             {
                 analyzed = null;
+                palette = null;
                 analyze();
             });
             form.AddSecondary("Закрыть", form.Close);
