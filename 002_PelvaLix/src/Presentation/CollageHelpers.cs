@@ -29,7 +29,7 @@ namespace PelvaLix.Presentation
         };
 
         /// <summary>Export order from the bottom of the collage to the top.</summary>
-        private static readonly string[] Order = { "sky", "surfaces", "real", "fills", "glass", "trees", "people", "shadows", "lines" };
+        private static readonly string[] Order = { "sky", "surfaces", "windows", "real", "fills", "glass", "trees", "people", "shadows", "lines" };
 
         /// <summary>The background is always white.</summary>
         private static readonly Color White = new Color(255, 255, 255);
