@@ -205,7 +205,7 @@ namespace PelvaLix.Presentation
             double sT = schedules ? (Kit.ToMm(fh) < 250d ? 45d : 62d) : 20d;
             var box = new SeriesBox
             {
-                X0 = org.X + Kit.Mm(sL), Y0 = org.Y + Kit.Mm(sT),
+                X0 = org.X + Kit.Mm(sL), Y0 = org.Y + Kit.Mm(sB),
                 W = fw - Kit.Mm(sL + sR), H = fh - Kit.Mm(sB + sT)
             };
             // A 790 mm wide area gives 1.0; 400 mm gives about 0.51; anything wider than 987.5 mm
