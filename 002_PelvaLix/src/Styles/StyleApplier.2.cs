@@ -23,6 +23,10 @@ namespace PelvaLix.Styles
         /// </summary>
         private static readonly string BackgroundFile = Path.Combine(SettingsDir, "original-background.txt");
 
+        // Display style and template of each view as they were before the first Apply in this session.
+        private static readonly Dictionary<string, (DisplayStyle Display, ElementId Template)> OriginalViewState =
+            new Dictionary<string, (DisplayStyle Display, ElementId Template)>();
+
         /// <summary>Применяет стиль к активному виду, заменяя его графику. Возвращает строку для статуса.</summary>
         public static string Apply(UIApplication uiapp, GraphicStyle style)
         {
@@ -53,6 +57,8 @@ namespace PelvaLix.Styles
 
             ElementId solidId = GetSolidFillId(doc);
             int applied = 0;
+            if (!OriginalViewState.ContainsKey(view.UniqueId))
+                OriginalViewState[view.UniqueId] = (view.DisplayStyle, view.ViewTemplateId);
 
             // Detaching the template, the display style and all category overrides go into one
             // transaction, so a single undo reverts them.
@@ -104,6 +110,17 @@ namespace PelvaLix.Styles
                         Category cat = GetCategory(doc, rule.Category);
                         if (cat != null && view.IsCategoryOverridable(cat.Id))
                             view.SetCategoryOverrides(cat.Id, new OverrideGraphicSettings());
+                    }
+                    if (OriginalViewState.TryGetValue(view.UniqueId, out var orig))
+                    {
+                        try { view.DisplayStyle = orig.Display; }
+                        catch { /* не на всех видах можно сменить стиль отображения */ }
+                        if (orig.Template != ElementId.InvalidElementId)
+                        {
+                            try { view.ViewTemplateId = orig.Template; }
+                            catch { /* шаблон мог быть удалён */ }
+                        }
+                        OriginalViewState.Remove(view.UniqueId);
                     }
                     t.Commit();
                 }
