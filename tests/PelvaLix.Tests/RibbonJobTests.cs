@@ -226,12 +226,12 @@ public class RibbonJobTests
     });
 
     [Fact]
-    public void ExportImagesWritesOnePngPerViewAndCountsOnlyNewFiles() => InFolder(dir =>
+    public void ExportImagesWritesOnePngPerViewAndCountsFilesWrittenOver() => InFolder(dir =>
     {
         var doc = Project();
         View[] views = { new ViewPlan(doc), new ViewSheet(doc) };
         Assert.Equal(2, ExportTools.ExportImages(doc, views, dir, 800));
-        Assert.Equal(0, ExportTools.ExportImages(doc, views, dir, 800));
+        Assert.Equal(2, ExportTools.ExportImages(doc, views, dir, 800));
         Assert.Equal(2, Directory.GetFiles(dir, "Проект - *.png").Length);
     });
 

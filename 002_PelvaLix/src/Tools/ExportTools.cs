@@ -146,9 +146,9 @@ namespace PelvaLix.Tools
         public static int ExportImages(Document doc, IList<View> views, string folder, int pixels)
         {
             Directory.CreateDirectory(folder);
-            // The result is how many PNG files the folder gained, so a file written over an
-            // existing one adds nothing.
-            var before = Directory.GetFiles(folder, "*.png").Length;
+            // The result is how many PNG files were written, counting new files and files whose
+            // write time changed, so a file written over an existing one is counted too.
+            var before = Directory.GetFiles(folder, "*.png").ToDictionary(f => f, File.GetLastWriteTimeUtc);
 
             var options = new ImageExportOptions
             {
@@ -165,7 +165,8 @@ namespace PelvaLix.Tools
             options.SetViewsAndSheets(views.Select(v => v.Id).ToList());
             doc.ExportImage(options);
 
-            return Directory.GetFiles(folder, "*.png").Length - before;
+            return Directory.GetFiles(folder, "*.png")
+                .Count(f => !before.TryGetValue(f, out var t) || File.GetLastWriteTimeUtc(f) != t);
         }
 
         public static void ImagesDialog(UIDocument uidoc)
