@@ -177,6 +177,7 @@ public class HotkeyAndPatternTests
             Assert.Equal("<Shortcuts user=\"1\"/>", File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "*PRIVAVEX*"))));
 
             Assert.Equal("Прежние горячие клавиши возвращены. Перезапустите Revit.", HotkeysTool.Restore(ui));
+            Assert.Equal("Горячие клавиши PRIVAVEX не установлены — менять нечего.", HotkeysTool.Restore(ui));
             Assert.Equal("<Shortcuts user=\"1\"/>", File.ReadAllText(file));
             Assert.Single(Directory.GetFiles(folder));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Autodesk.Revit.UI;
 using PelvaLix.UI;
@@ -20,6 +21,17 @@ namespace PelvaLix.Tools
 
         static string File_(UIApplication app) => Path.Combine(Folder(app), "KeyboardShortcuts.xml");
         static string Backup(UIApplication app) => Path.Combine(Folder(app), "KeyboardShortcuts.до PRIVAVEX.xml");
+
+        static bool IsScheme(string file)
+        {
+            using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(Resource))
+            using (var ms = new MemoryStream())
+            {
+                if (s == null) return false;
+                s.CopyTo(ms);
+                return ms.ToArray().SequenceEqual(System.IO.File.ReadAllBytes(file));
+            }
+        }
 
         public static string Install(UIApplication app)
         {
@@ -52,7 +64,7 @@ namespace PelvaLix.Tools
                 return "Прежние горячие клавиши возвращены. Перезапустите Revit.";
             }
             // With no backup, deleting the file makes Revit fall back to its default shortcuts.
-            if (System.IO.File.Exists(file))
+            if (System.IO.File.Exists(file) && IsScheme(file))
             {
                 System.IO.File.Delete(file);
                 return "Возвращены стандартные клавиши Revit. Перезапустите Revit.";
