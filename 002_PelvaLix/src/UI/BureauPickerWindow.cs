@@ -30,6 +30,7 @@ namespace PelvaLix.UI
         private readonly TextBlock _count = new TextBlock { Foreground = PrivavexForm.Gray2, FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 0, 0) };
         private string _group;
+        private bool _all = true;
 
         /// <summary>
         /// Stays null unless an item is clicked or the load button succeeds. Closing with Escape or
@@ -119,7 +120,7 @@ namespace PelvaLix.UI
             // Search matches Key or Group, case-insensitively, after trimming. It does not match
             // the Type shown on the card. Empty text keeps every item in the current section.
             string q = (_search.Text ?? "").Trim();
-            return _items.Where(i => (_group == null || i.item.Group == _group) &&
+            return _items.Where(i => (_all || i.item.Group == _group) &&
                 (q.Length == 0 || i.item.Key.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0 ||
                  (i.item.Group ?? "").IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0));
         }
@@ -132,16 +133,16 @@ namespace PelvaLix.UI
             // семейства".
             var groups = _items.GroupBy(i => i.item.Group)
                 .OrderBy(g => (g.Key ?? "").StartsWith("Новое") ? 0 : 1).ThenBy(g => g.Key, new NaturalComparer()).ToList();
-            // With fewer than two sections no pills are shown, and _group stays null, so every
+            // With fewer than two sections no pills are shown, and _all stays true, so every
             // item is listed.
             if (groups.Count < 2) return;            // один раздел — выбирать нечего
             // Each pill click rebuilds the pills so the highlight follows the selection.
-            _groups.Children.Add(Pill("Все · " + _items.Count, _group == null, () => { _group = null; BuildGroups(); Refresh(); }));
+            _groups.Children.Add(Pill("Все · " + _items.Count, _all, () => { _all = true; _group = null; BuildGroups(); Refresh(); }));
             foreach (var g in groups)
             {
                 string name = g.Key;
-                _groups.Children.Add(Pill((string.IsNullOrEmpty(name) ? "Без семейства" : name) + " · " + g.Count(), _group == name,
-                    () => { _group = name; BuildGroups(); Refresh(); }, (name ?? "").StartsWith("Новое")));
+                _groups.Children.Add(Pill((string.IsNullOrEmpty(name) ? "Без семейства" : name) + " · " + g.Count(), !_all && _group == name,
+                    () => { _all = false; _group = name; BuildGroups(); Refresh(); }, (name ?? "").StartsWith("Новое")));
             }
         }
 
