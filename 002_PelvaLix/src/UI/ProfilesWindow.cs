@@ -68,9 +68,9 @@ namespace PelvaLix.UI {
             Background = PrivavexForm.Light;
             FontFamily = new FontFamily("SF Pro Display, Inter, Segoe UI Variable Display, Segoe UI");
             Icon = ImageHelper.Load("icon32.png");
-            // Enter closes without calling Accept, so Request stays null, the same as closing with
+            // Escape closes without calling Accept, so Request stays null, the same as closing with
             // the button.
-            KeyDown += (s, e) => { if (e.Key == Key.Enter) Close(); };
+            KeyDown += (s, e) => { if (e.Key == Key.Escape) Close(); };
 
             var head = new StackPanel();
             head.Children.Add(new TextBlock { Text = "PELVALIX · ОТДЕЛКА", FontSize = 11, Foreground = PrivavexForm.Gray2 });
