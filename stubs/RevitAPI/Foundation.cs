@@ -88,6 +88,7 @@ public partial class Element
 
     public Document Document { get; internal set; }
     public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+    public string UniqueId { get; } = Guid.NewGuid().ToString();
     public virtual string Name { get; set; } = "";
     public Category Category { get; set; }
     public ElementId LevelId { get; set; } = ElementId.InvalidElementId;

@@ -156,7 +156,7 @@ public class RibbonJobTests
     public void StylesApplyOverridesTheViewsCategoriesAndResetClearsThem()
     {
         var doc = Project();
-        var plan = new ViewPlan(doc) { Name = "План" };
+        var plan = new ViewPlan(doc) { Name = "План", DisplayStyle = DisplayStyle.Shading };
         UIApplication ui = Open(doc, plan);
         GraphicStyle style = StylePresets.All()[0];
         Assert.Equal($"«Privavex Night» применён к виду «План» · категорий: {style.Rules.Count}.", StyleApplier.Apply(ui, style));
@@ -164,6 +164,7 @@ public class RibbonJobTests
         Assert.Equal(Rgb(style.Rules[0].SurfaceFill), Rgb(plan.GetCategoryOverrides(Walls).SurfaceForegroundPatternColor));
         Assert.Equal("Графика вида и фон возвращены как было.", StyleApplier.Reset(ui, style));
         Assert.Equal("none", Rgb(plan.GetCategoryOverrides(Walls).ProjectionLineColor));
+        Assert.Equal(DisplayStyle.Shading, plan.DisplayStyle);
     }
 
     [Fact]

@@ -25,6 +25,9 @@ namespace PelvaLix.Styles
         /// returns the pre-preset colour rather than an earlier preset's.
         /// </summary>
         private static readonly string BackgroundFile = Path.Combine(SettingsDir, "original-background.txt");
+        /// <summary>Display style and template of each view as they were before the first Apply in this session.</summary>
+        private static readonly Dictionary<string, (DisplayStyle Display, ElementId Template)> OriginalViewState =
+            new Dictionary<string, (DisplayStyle Display, ElementId Template)>();
 
         /// <summary>
         /// Always returns a status line for the user. Document changes go in one transaction; the
@@ -61,6 +64,8 @@ namespace PelvaLix.Styles
             // skipped but line colours, weights and transparency still apply.
             ElementId solidId = GetSolidFillId(doc);
             int applied = 0;
+            if (!OriginalViewState.ContainsKey(view.UniqueId))
+                OriginalViewState[view.UniqueId] = (view.DisplayStyle, view.ViewTemplateId);
             using (var t = new Transaction(doc, "Privavex: стиль " + style.Name))
             {
                 t.Start();
@@ -99,8 +104,8 @@ namespace PelvaLix.Styles
             View view = doc.ActiveView;
 
             // Overrides are cleared only on a suitable view without a template; otherwise only the
-            // background is restored. Only this style's categories are reset, and the display mode
-            // is left as it is.
+            // background is restored. Only this style's categories are reset; the display mode and
+            // template the view had before the first Apply come back.
             if (CheckView(view) == null && view.ViewTemplateId == ElementId.InvalidElementId)
             {
                 using (var t = new Transaction(doc, "Privavex: сброс стиля"))
@@ -111,6 +116,15 @@ namespace PelvaLix.Styles
                         Category cat = GetCategory(doc, r.Category);
                         if (cat == null || !view.IsCategoryOverridable(cat.Id)) continue;
                         view.SetCategoryOverrides(cat.Id, new OverrideGraphicSettings());
+                    }
+                    if (OriginalViewState.TryGetValue(view.UniqueId, out var orig))
+                    {
+                        try { view.DisplayStyle = orig.Display; } catch { /* режим недоступен */ }
+                        if (orig.Template != ElementId.InvalidElementId)
+                        {
+                            try { view.ViewTemplateId = orig.Template; } catch { /* шаблон мог быть удалён */ }
+                        }
+                        OriginalViewState.Remove(view.UniqueId);
                     }
                     t.Commit();
                 }
