@@ -9,7 +9,7 @@ using Autodesk.Revit.UI;
 
 string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
 string manifest = args.Length > 0 && args[0].EndsWith(".addin") ? args[0]
-    : Path.Combine(root, "002_PelvaLix/bin/Debug/net8.0-windows/PelvaLix.addin");
+    : Path.Combine(root, "PelvaLix/bin/Debug/net8.0-windows/PelvaLix.addin");
 string button = args.LastOrDefault(a => !a.EndsWith(".addin"));
 
 // Revit reads Assembly relative to the manifest; the build output keeps the dll beside it.
