@@ -46,10 +46,7 @@ namespace PelvaLix.Commands;
 [Transaction(TransactionMode.Manual)] public class FloorsCommand : PrivavexCommand { public FloorsCommand() : base(FinishesTools.Floors) {} }
 [Transaction(TransactionMode.Manual)] public class CeilingsCommand : PrivavexCommand { public CeilingsCommand() : base(FinishesTools.Ceilings) {} }
 [Transaction(TransactionMode.Manual)] public class ProfilesCommand : PrivavexCommand { public ProfilesCommand() : base(FinishesTools.Profiles) {} }
-/// <summary>
-/// PaintCommand runs ViewsTools.ColorByValue, so the command name does not match its tool's name.
-/// </summary>
-[Transaction(TransactionMode.Manual)] public class PaintCommand : PrivavexCommand { public PaintCommand() : base(ViewsTools.ColorByValue) {} }
+[Transaction(TransactionMode.Manual)] public class PaintCommand : PrivavexCommand { public PaintCommand() : base(ViewsTools.Paint) {} }
 [Transaction(TransactionMode.Manual)] public class LibraryCommand : PrivavexCommand { public LibraryCommand() : base(LibraryTools.Open) {} }
 /// <summary>
 /// BureauProjectCommand runs ProjectData.Create, not a method of a Tools class.

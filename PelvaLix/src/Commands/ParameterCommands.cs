@@ -26,4 +26,4 @@ namespace PelvaLix.Commands;
 // Duplicates and joins
 [Transaction(TransactionMode.Manual)] public class DuplicatesCommand    : PrivavexCommand { public DuplicatesCommand()    : base(RepairTools.DeleteDuplicates)     {} }
 [Transaction(TransactionMode.Manual)] public class JoinElementsCommand  : PrivavexCommand { public JoinElementsCommand()  : base(RepairTools.JoinElements)         {} }
-[Transaction(TransactionMode.Manual)] public class RotateElementsCommand : PrivavexCommand { public RotateElementsCommand() : base(RepairTools.CreateCopiedParameter){} }
+[Transaction(TransactionMode.Manual)] public class RotateElementsCommand : PrivavexCommand { public RotateElementsCommand() : base(RepairTools.RotateElements){} }

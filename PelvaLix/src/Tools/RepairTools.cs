@@ -8,5 +8,5 @@ public static class RepairTools
     public static void DeleteDuplicates(UIApplication app) => ElementTools.DuplicatesDialog(app.ActiveUIDocument);
     public static void JoinElements(UIApplication app) => ElementTools.JoinDialog(app.ActiveUIDocument);
     /// <summary>Bound to RotateElementsCommand: the rotation dialog.</summary>
-    public static void CreateCopiedParameter(UIApplication app) => ElementTools.RotateDialog(app.ActiveUIDocument);
+    public static void RotateElements(UIApplication app) => ElementTools.RotateDialog(app.ActiveUIDocument);
 }

@@ -10,7 +10,7 @@ public static partial class ViewsTools
     /// <summary>
     /// Кнопка «Покраска»: окно материалов библиотеки (и проекта) в режиме покраски, затем покраска граней щелчками.
     /// </summary>
-    public static void ColorByValue(UIApplication app)
+    public static void Paint(UIApplication app)
     {
         List<LibItem> items = LibraryTool.Materials(app.Application);
         // Project materials that the library lacks are offered too, each name once.
