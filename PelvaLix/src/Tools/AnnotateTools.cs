@@ -192,7 +192,7 @@ namespace PelvaLix.Tools
             var form = new PrivavexForm("Графика", "Цвета по параметрам.",
                 $"Вид «{view.Name}». Элементы с одинаковым значением параметра получают один цвет.", 620);
             var category = form.AddCombo("Категория", categories.Select(c => $"{c.Name} · {c.Count}"),
-                Math.Max(0, categories.FindIndex(c => (long)c.Bic == (long)BuiltInCategory.OST_Walls)));
+                Math.Max(0, categories.FindIndex(c => c.Bic == BuiltInCategory.OST_Walls)));
             var parameter = form.AddCombo("Параметр", new[] { TypeItem }, 0);
             ListBox preview = form.AddPreview("Легенда", 220);
             Action fill = () =>

@@ -193,14 +193,14 @@ namespace PelvaLix.Tools
 
             S("survey", "Планы", "Обмерный план", "ОБМЕРНЫЙ ПЛАН", FrameKind.Column,
               "Существующее положение с размерами по обмеру, высотами и привязками.",
-              Z("Обмерный план", ZoneKind.Plan, 6, 6, MW, MH,
+              Z("Обмерный план", ZoneKind.Plan, MX, MY, MW, MH,
                 M(VPlan, "обмер", soft:"существ|до перепланир"), PlanStyle.Measure),
               Legend1("обмер"),
               Notes(132));
 
             S("demolition", "Планы", "План демонтажа", "ПЛАН-СХЕМА ДЕМОНТАЖА", FrameKind.Column,
               "Демонтируемые перегородки и конструкции — пунктиром, с условными обозначениями.",
-              Z("План демонтажа", ZoneKind.Plan, 6, 6, MW, MH, M(VPlan, "демонтаж", soft:"разборк"), PlanStyle.Demolition),
+              Z("План демонтажа", ZoneKind.Plan, MX, MY, MW, MH, M(VPlan, "демонтаж", soft:"разборк"), PlanStyle.Demolition),
               Legend1("демонтаж"),
               Notes(132));
 
@@ -208,7 +208,7 @@ namespace PelvaLix.Tools
             // the plan and the legend.
             S("partitions", "Планы", "План монтажа перегородок", "ПЛАН-СХЕМА МОНТАЖА ПЕРЕГОРОДОК", FrameKind.Column,
               "Возводимые перегородки с типами, толщинами и привязками.",
-              Z("План монтажа перегородок", ZoneKind.Plan, 6, 6, MW, MH,
+              Z("План монтажа перегородок", ZoneKind.Plan, MX, MY, MW, MH,
                 M(VPlan, "монтаж|возвод|перегород", exclude: "демонтаж"), PlanStyle.Partitions),
               Z("Условные обозначения", ZoneKind.Legend, CX, 6, CW, 120,
                 M(VLegend, "перегород|монтаж", soft:"условн|обознач", exclude:"демонтаж")),
@@ -216,14 +216,14 @@ namespace PelvaLix.Tools
 
             S("furniture", "Планы", "План расстановки мебели", "ПЛАН-СХЕМА РАССТАНОВКИ МЕБЕЛИ И ОБОРУДОВАНИЯ", FrameKind.Column,
               "Мебель и оборудование на плане, экспликация помещений в колонке.",
-              Z("План расстановки мебели", ZoneKind.Plan, 6, 6, MW, MH,
+              Z("План расстановки мебели", ZoneKind.Plan, MX, MY, MW, MH,
                 M(VPlan, "мебел|расстанов", soft:"оборуд", exclude:"потол|освещ"), PlanStyle.Furniture),
               Z("Экспликация помещений", ZoneKind.Table, CX, 6, CW, 120, Rooms(), variant:2),
               Notes(132));
 
             S("floors", "Планы", "План полов", "ПЛАН-СХЕМА НАПОЛЬНЫХ ПОКРЫТИЙ", FrameKind.Column,
               "Напольные покрытия по помещениям: паркет, керамогранит, камень, раскладка и пороги.",
-              Z("План полов", ZoneKind.Plan, 6, 6, MW, MH,
+              Z("План полов", ZoneKind.Plan, MX, MY, MW, MH,
                 M(VPlan, "напольн|покрыт|полов|полы", exclude: "тепл|потол|демонтаж"), PlanStyle.Floors),
               Z("Ведомость покрытий", ZoneKind.Legend, CX, 6, CW, 120, M(VLegend, "покрыт|напольн|полов", soft:"условн|обознач")),
               Notes(132));
@@ -232,28 +232,28 @@ namespace PelvaLix.Tools
             // Lighting names are left for the lighting sheet.
             S("ceilings", "Планы", "План потолков", "ПЛАН-СХЕМА ПОТОЛОЧНЫХ КОНСТРУКЦИЙ", FrameKind.Column,
               "Уровни и контуры потолков, теневые швы, ниши под карнизы и световые линии.",
-              Z("План потолков", ZoneKind.Plan, 6, 6, MW, MH,
+              Z("План потолков", ZoneKind.Plan, MX, MY, MW, MH,
                 M(VCeil, "потол", require:false, exclude:"освещ|свет|электр", accept: v => v.ViewType == ViewType.CeilingPlan || NameHas(v, "потол")), PlanStyle.Ceilings),
               Legend1("потол"),
               Notes(132));
 
             S("lighting", "Планы", "План освещения и выключателей", "ПЛАН-СХЕМА ОСВЕЩЕНИЯ И ВЫКЛЮЧАТЕЛЕЙ", FrameKind.Column,
               "Светильники, световые линии, группы и выключатели с привязками.",
-              Z("План освещения", ZoneKind.Plan, 6, 6, MW, MH,
+              Z("План освещения", ZoneKind.Plan, MX, MY, MW, MH,
                 M(VCeil, "освещ|светил|выключ|свет", soft:"групп", exclude:"розет"), PlanStyle.Lighting),
               Legend1("свет|освещ|электр"),
               Z("Группы освещения", ZoneKind.Text, CX, 132, CW, 149));
 
             S("sockets", "Планы", "План розеток", "ПЛАН-СХЕМА РАСПОЛОЖЕНИЯ РОЗЕТОК", FrameKind.Column,
               "Розетки, выводы и слаботочка с высотами установки и привязками.",
-              Z("План розеток", ZoneKind.Plan, 6, 6, MW, MH,
+              Z("План розеток", ZoneKind.Plan, MX, MY, MW, MH,
                 M(VPlan, "розет|электр", soft:"вывод", exclude:"освещ|светил"), PlanStyle.Sockets),
               Legend1("розет|электр"),
               Notes(132));
 
             S("plumbing", "Планы", "План сантехники", "ПЛАН-СХЕМА САНТЕХНИЧЕСКОГО ОБОРУДОВАНИЯ", FrameKind.Column,
               "Сантехприборы, выводы воды и канализации, стояки и инсталляции.",
-              Z("План сантехники", ZoneKind.Plan, 6, 6, MW, MH,
+              Z("План сантехники", ZoneKind.Plan, MX, MY, MW, MH,
                 M(VPlan, "сантех|водо|канализ"), PlanStyle.Plumbing),
               Legend1("сантех|водо"),
               Notes(132));
@@ -270,7 +270,7 @@ namespace PelvaLix.Tools
             // to 281.
             S("elev2", "Развёртки и узлы", "Развёртки (2 стены крупно)", "РАЗВЕРТКИ СТЕН. КРУПНО", FrameKind.Column,
               "Две стены крупным масштабом, ключевой план и примечания в колонке.",
-              Z("Стена А", ZoneKind.Elevation, 6, 6, MW, 127, Elev()),
+              Z("Стена А", ZoneKind.Elevation, MX, MY, MW, 127, Elev()),
               Z("Стена Б", ZoneKind.Elevation, 6, 139, MW, 127, Elev(), variant:3),
               Z("Ключевой план", ZoneKind.Plan, CX, 6, CW, 70, M(VPlan, "маркир|ключев"), PlanStyle.Key),
               Notes(82));

@@ -58,7 +58,7 @@ namespace PelvaLix.Tools
 
                 // Category and type are part of the key, so different types in one place are never
                 // grouped.
-                var key = ((long)RevitHelpers.IdValue(e.Category.Id)).ToString()
+                var key = RevitHelpers.IdValue(e.Category.Id).ToString()
                         + "|" + RevitHelpers.IdValue(e.GetTypeId())
                         + "|" + loc;
                 if (!buckets.TryGetValue(key, out var g)) buckets[key] = g = new List<Element>();
@@ -67,7 +67,7 @@ namespace PelvaLix.Tools
             // Each group is sorted by id, so the lowest id is the one kept; the delete and select
             // actions skip only index 0.
             return buckets.Values.Where(g => g.Count > 1)
-                          .Select(g => g.OrderBy(e => (long)RevitHelpers.IdValue(e.Id)).ToList()).ToList();
+                          .Select(g => g.OrderBy(e => RevitHelpers.IdValue(e.Id)).ToList()).ToList();
         }
 
         static double SafeRotation(LocationPoint lp)

@@ -19,7 +19,7 @@ namespace PelvaLix.Tools
             => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "Autodesk", "Revit", "Autodesk Revit " + app.Application.VersionNumber);
 
-        static string File_(UIApplication app) => Path.Combine(Folder(app), "KeyboardShortcuts.xml");
+        static string ShortcutsFile(UIApplication app) => Path.Combine(Folder(app), "KeyboardShortcuts.xml");
         static string Backup(UIApplication app) => Path.Combine(Folder(app), "KeyboardShortcuts.до PRIVAVEX.xml");
 
         static bool IsScheme(string file)
@@ -36,7 +36,7 @@ namespace PelvaLix.Tools
         public static string Install(UIApplication app)
         {
             Directory.CreateDirectory(Folder(app));
-            string file = File_(app);
+            string file = ShortcutsFile(app);
             string backup = Backup(app);
             // The backup is made only once. Reinstalling never overwrites the user's earlier
             // scheme with the PRIVAVEX one. If there was no file, there is no backup, and Restore
@@ -54,7 +54,7 @@ namespace PelvaLix.Tools
 
         public static string Restore(UIApplication app)
         {
-            string file = File_(app);
+            string file = ShortcutsFile(app);
             string backup = Backup(app);
             // The backup is deleted after copying back, so a later Install takes a fresh backup.
             if (System.IO.File.Exists(backup))

@@ -126,7 +126,7 @@ namespace PelvaLix.Tools
             {
                 ViewSheet refSheet = sheets[reference.SelectedIndex];
                 // Для каждого типа вида — список его видовых экранов на образце в порядке создания.
-                var refBySchema = Group(doc, refSheet);
+                var refByType = Group(doc, refSheet);
                 int done = 0;
                 using (var tx = new Transaction(doc, "Privavex: выравниватель видов"))
                 {
@@ -135,7 +135,7 @@ namespace PelvaLix.Tools
                     {
                         foreach (var group in Group(doc, sheet))
                         {
-                            if (!refBySchema.TryGetValue(group.Key, out var refGroup)) continue;
+                            if (!refByType.TryGetValue(group.Key, out var refGroup)) continue;
                             // Viewports are paired by position within the same view type. Extra
                             // viewports on either side stay where they are.
                             for (int i = 0; i < group.Value.Count && i < refGroup.Count; i++)
@@ -181,10 +181,10 @@ namespace PelvaLix.Tools
 
             // Width is in feet and a foot is 304.8 mm, so 0.25 ft gives 76.2 mm. Only the first
             // note sets the starting value, and the display rounds it to one decimal.
-            double roundedMm = notes[0].Width * 304.8;
+            double currentMm = notes[0].Width * 304.8;
             var form = new PrivavexForm("Текст", "Ширина текста.",
                 $"Примечаний: {notes.Count}. Ширина рамки на бумаге, мм.", 560);
-            var width = form.AddText("Ширина, мм", roundedMm.ToString("0.#", CultureInfo.InvariantCulture));
+            var width = form.AddText("Ширина, мм", currentMm.ToString("0.#", CultureInfo.InvariantCulture));
             form.AddPrimary("Применить", () =>
             {
                 // A comma is turned into a point, so both "12,5" and "12.5" parse to 12.5.

@@ -204,8 +204,7 @@ public static class PatternTool
     /// </summary>
     private static ElementId GetOrCreateMaterial(Document doc, PatternDef def, PatternRequest r)
     {
-        var req = new PatternRequest { Pattern = def, SizeMm = r.SizeMm, Foreground = r.Foreground, Background = r.Background };
-        var name = MaterialName(req);
+        var name = MaterialName(new PatternRequest { Pattern = def, SizeMm = r.SizeMm, Foreground = r.Foreground, Background = r.Background });
         var mat = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().FirstOrDefault(m => m.Name == name);
         // An existing material with the same name is reused and its patterns and colours are
         // rewritten, so repeated runs update it instead of duplicating it.
@@ -248,8 +247,7 @@ public static class PatternTool
     {
         // The cut pattern is drafting-target, so its size is in paper millimetres rather than
         // model size: 200 mm gives 4, and anything up to 100 mm gives the floor of 2.
-        double v = Math.Max(2, sizeMm / 50);
-        return GetOrCreate(doc, def, PatternName(def, sizeMm) + " разрез", v, FillPatternTarget.Drafting);
+        return GetOrCreate(doc, def, PatternName(def, sizeMm) + " разрез", Math.Max(2, sizeMm / 50), FillPatternTarget.Drafting);
     }
 
     private static ElementId GetOrCreate(Document doc, PatternDef def, string name, double sizeMm, FillPatternTarget target)

@@ -209,11 +209,11 @@ internal static class ProfileCatalog
 
     /// <summary>Классическая тяга из элементов (тип, высота, вылет): f — полка, o/c — выкружки,
     /// g — двойная дуга, t — валик. Контур начинается и замыкается на отступе back за стеной.</summary>
-    static Outline Stack(double back, double dy, params (char t, double w, double h)[] el)
+    static Outline Stack(double back, double dy, params (char t, double h, double w)[] el)
     {
         var (x, y) = (-back, dy);
         var o = new Outline(-back, dy);
-        // The tuple is declared (t, w, h) but unpacked as (t, H, w): the second value is the
+        // Each tuple is (t, h, w), unpacked as (t, H, w): the second value is the
         // element's height and the third is its reach (x). ('f', 30, 40) rises 30 mm and ends 40
         // mm out from the wall.
         foreach (var (t, H, w) in el)

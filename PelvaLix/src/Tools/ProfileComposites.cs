@@ -448,19 +448,19 @@ namespace PelvaLix.Tools
                         {
                             var list = new List<ProfileSegment>();
                             var wx = fx.Map(px); var wy = fy.Map(py);
-                            var drift = double.MaxValue;
+                            var shortest = double.MaxValue;
                             for (var i = 1; i <= n; i++)
                             {
                                 var (x, y) = Pt((double)i / n);
                                 var mx = fx.Map(x); var my = fy.Map(y);
-                                drift = Math.Min(drift, Math.Sqrt((mx - wx) * (mx - wx) + (my - wy) * (my - wy)));
+                                shortest = Math.Min(shortest, Math.Sqrt((mx - wx) * (mx - wx) + (my - wy) * (my - wy)));
                                 list.Add(new ProfileSegment { X = mx, Y = my });
                                 wx = mx; wy = my;
                             }
-                            // drift is the shortest warped chord in this attempt. n = 1 is always
+                            // shortest holds the shortest warped chord in this attempt. n = 1 is always
                             // accepted, so best is never null after the loop. A heavily squeezed
                             // arc can therefore end up as one straight segment.
-                            if (drift >= 1 || n == 1) best = list;
+                            if (shortest >= 1 || n == 1) best = list;
                         }
                         segs.AddRange(best);
                     }

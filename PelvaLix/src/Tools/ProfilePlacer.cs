@@ -36,7 +36,7 @@ namespace PelvaLix.Tools
         }
 
         /// <summary>Ставить выбранный профиль на стены щелчками; вернуть итог вместе с найденными проблемами.</summary>
-        public static string PlaceOnWalls(UIApplication uiapp, List<Set> types)
+        public static string PlaceOnWalls(UIApplication uiapp, List<Set> sets)
         {
             UIDocument uidoc = uiapp.ActiveUIDocument;
             Document doc = uidoc.Document;
@@ -44,23 +44,23 @@ namespace PelvaLix.Tools
                                      "Щёлкайте по нужной стороне стены — профиль встанет по всей длине стены. Esc — закончить.", 520);
             // Parent the dialog to the Revit main window so it stays above it.
             new System.Windows.Interop.WindowInteropHelper(form).Owner = uiapp.MainWindowHandle;
-            var kind = form.AddCombo("Профиль", types.Select(t => t.Def.Title +
+            var profile = form.AddCombo("Профиль", sets.Select(t => t.Def.Title +
                                                (t.Types.Count > 1 ? " · комплект из " + t.Types.Count + " деталей" : "")), 0);
             var mode = form.AddCombo("Высота", new[] { "Где щёлкну на стене", "От пола (низ стены)", "От верха стены (под потолком)" },
-                                     DefaultMode(types[0].Def));
+                                     DefaultMode(sets[0].Def));
             var gap  = form.AddText("Отступ, мм (для «от пола» и «от верха»)", "0");
             // Choosing another profile resets the height mode to that profile's default,
             // overwriting the user's choice.
-            kind.SelectionChanged += (s, e) => { if (kind.SelectedIndex >= 0) mode.SelectedIndex = DefaultMode(types[kind.SelectedIndex].Def); };
+            profile.SelectionChanged += (s, e) => { if (profile.SelectedIndex >= 0) mode.SelectedIndex = DefaultMode(sets[profile.SelectedIndex].Def); };
             bool go = false;
             form.AddPrimary("Поставить", () => { go = true; form.Close(); });
             form.AddSecondary("Не ставить", form.Close);
             form.ShowDialog();
             // Closing the window any way other than the primary button places nothing and returns
             // null.
-            if (!go || kind.SelectedIndex < 0) return null;
+            if (!go || profile.SelectedIndex < 0) return null;
 
-            Set set = types[kind.SelectedIndex];
+            Set set = sets[profile.SelectedIndex];
             ProfileDef def = set.Def;
             int whereMode = mode.SelectedIndex;
             RevitHelpers.TryNumber(gap.Text, out double gapMm);

@@ -137,8 +137,8 @@ namespace PelvaLix.Tools
                 // Natural sorting is for display only. Renaming walks the collector order.
                 foreach (var el in Targets().OrderBy(x => x.Name, new NaturalComparer()))
                 {
-                    string nnm = Apply(el.Name);
-                    preview.Items.Add(nnm == el.Name ? "      " + el.Name : $"{el.Name}  →  {nnm}");
+                    string newName = Apply(el.Name);
+                    preview.Items.Add(newName == el.Name ? "      " + el.Name : $"{el.Name}  →  {newName}");
                 }
             }
             find.TextChanged += (s, e) => UpdatePreview();
