@@ -215,7 +215,7 @@ internal sealed class ColorStyleWindow : Window
         actions.Children.Add(Secondary("Сбросить цвета на виде", () => { Request = new ColorStyleRequest { Mode = "reset" }; Close(); }));
         stack.Children.Add(actions);
 
-        var card = (FrameworkElement)Card(stack);
+        var card = Card(stack);
         card.Margin = new Thickness(6, 14, 6, 6);
         return card;
     }

@@ -129,10 +129,10 @@ internal static class ImageHelper
         for (int i = 0; i < pixels.Length; i += 4)
         {
             // darker pixels get more coverage of the ink colour
-            double ink2 = (pixels[i] * 0.114 + pixels[i + 1] * 0.587 + pixels[i + 2] * 0.299) / 255.0;
+            double luminance = (pixels[i] * 0.114 + pixels[i + 1] * 0.587 + pixels[i + 2] * 0.299) / 255.0;
             // Coverage is full at luminance 0.24 or darker and zero at 0.86 or lighter, so a
             // mid-grey of 0.55 gets half coverage and light backgrounds drop out.
-            double cover = Math.Max(0, Math.Min(1, (0.86 - ink2) / 0.62));
+            double cover = Math.Max(0, Math.Min(1, (0.86 - luminance) / 0.62));
             // Colour is scaled by coverage, so the buffer is already premultiplied and is labelled
             // Pbgra32 below.
             pixels[i] = (byte)(ink.B * cover);

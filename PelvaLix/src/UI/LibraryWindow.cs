@@ -209,15 +209,14 @@ internal sealed class LibraryWindow : Window
         {
             // The label check needs shown.Count > 0 because All is true on an empty list. With
             // nothing shown, a click takes the removal branch and changes nothing.
-            Button buttonB = Pill(shown.Count > 0 && shown.All(_selected.Contains) ? "Снять выбор" : "Выбрать показанные", false, () =>
+            _groups.Children.Add(Pill(shown.Count > 0 && shown.All(_selected.Contains) ? "Снять выбор" : "Выбрать показанные", false, () =>
             {
                 // The lambda captures this pass's shown list, so it acts only on the cards on
                 // screen, capped at 400.
                 if (shown.All(_selected.Contains)) foreach (LibItem i in shown) _selected.Remove(i);
                 else foreach (LibItem i in shown) _selected.Add(i);
                 Refresh();
-            }, true);
-            _groups.Children.Add(buttonB);
+            }, true));
         }
         _cards.Children.Clear();
         _shownCards.Clear();

@@ -526,9 +526,9 @@ namespace PelvaLix.UI
                 });
 
             // The dimension figures are measured from the new section only, not from the original.
-            var mat = ProfileEditor.Measure(all, _src.Kind);
+            var bounds = ProfileEditor.Measure(all, _src.Kind);
 
-            double x0 = map(mat.X0, 0).X, x1 = map(mat.X1, 0).X;
+            double x0 = map(bounds.X0, 0).X, x1 = map(bounds.X1, 0).X;
             if (ceilingLike)
             {
                 // Под потолком ширина подписывается снизу сечения.
@@ -539,7 +539,7 @@ namespace PelvaLix.UI
                 AddLine(x0, by0 + 3, x0, hy + 5, DimLine, 0.8);
                 AddLine(x1, by0 + 3, x1, hy + 5, DimLine, 0.8);
                 Dim(x0, hy, x1, hy);
-                Label(ProfileEditor.Num(mat.X1 - mat.X0), (x0 + x1) / 2, hy + 11, PrivavexForm.Ink, 12, System.Windows.HorizontalAlignment.Center);
+                Label(ProfileEditor.Num(bounds.X1 - bounds.X0), (x0 + x1) / 2, hy + 11, PrivavexForm.Ink, 12, System.Windows.HorizontalAlignment.Center);
             }
             else
             {
@@ -548,7 +548,7 @@ namespace PelvaLix.UI
                 AddLine(x0, by0 - 3, x0, hy - 5, DimLine, 0.8);
                 AddLine(x1, by0 - 3, x1, hy - 5, DimLine, 0.8);
                 Dim(x0, hy, x1, hy);
-                Label(ProfileEditor.Num(mat.X1 - mat.X0), (x0 + x1) / 2, hy - 11, PrivavexForm.Ink, 12, System.Windows.HorizontalAlignment.Center);
+                Label(ProfileEditor.Num(bounds.X1 - bounds.X0), (x0 + x1) / 2, hy - 11, PrivavexForm.Ink, 12, System.Windows.HorizontalAlignment.Center);
             }
 
             // The height dimension is placed right of the new section's rightmost point, ignoring
@@ -557,11 +557,11 @@ namespace PelvaLix.UI
             {
                 // Высота — справа от сечения.
                 double dx = Math.Min(420, wx + 22);
-                double wy0 = map(0, mat.Y0).Y, wy1 = map(0, mat.Y1).Y;
+                double wy0 = map(0, bounds.Y0).Y, wy1 = map(0, bounds.Y1).Y;
                 AddLine(wx + 3, wy0, dx + 5, wy0, DimLine, 0.8);
                 AddLine(wx + 3, wy1, dx + 5, wy1, DimLine, 0.8);
                 Dim(dx, wy0, dx, wy1);
-                Label(ProfileEditor.Num(mat.Y1 - mat.Y0), dx + 8, (wy0 + wy1) / 2, PrivavexForm.Ink, 12, System.Windows.HorizontalAlignment.Left);
+                Label(ProfileEditor.Num(bounds.Y1 - bounds.Y0), dx + 8, (wy0 + wy1) / 2, PrivavexForm.Ink, 12, System.Windows.HorizontalAlignment.Left);
             }
             var pin = new Ellipse { Width = 7, Height = 7, Fill = Brass };
             Canvas.SetLeft(pin, orig.X - 3.5);
@@ -586,11 +586,11 @@ namespace PelvaLix.UI
             // The spot is three times the larger screen side of the strip, within 12..cap. A 3×2
             // px strip gives 12; a 30 px strip gives 90, capped at 60.
             double dia = Math.Min(cap, Math.Max(12, Math.Max(Math.Abs(b.X - a.X), Math.Abs(b.Y - a.Y)) * 3));
-            var gi = new RadialGradientBrush();        // из центра к краям гаснет до прозрачного
-            gi.GradientStops.Add(new GradientStop(Color.FromArgb(0xB0, 0xFF, 0xD3, 0x6B), 0));
-            gi.GradientStops.Add(new GradientStop(Color.FromArgb(0x00, 0xFF, 0xD3, 0x6B), 1));
+            var gradient = new RadialGradientBrush();        // из центра к краям гаснет до прозрачного
+            gradient.GradientStops.Add(new GradientStop(Color.FromArgb(0xB0, 0xFF, 0xD3, 0x6B), 0));
+            gradient.GradientStops.Add(new GradientStop(Color.FromArgb(0x00, 0xFF, 0xD3, 0x6B), 1));
             // The glow takes no mouse input, so it never blocks the drawing beneath it.
-            var e = new Ellipse { Width = dia, Height = dia, Fill = gi, IsHitTestVisible = false };
+            var e = new Ellipse { Width = dia, Height = dia, Fill = gradient, IsHitTestVisible = false };
             Canvas.SetLeft(e, (a.X + b.X) / 2 - dia / 2);
             Canvas.SetTop(e, (a.Y + b.Y) / 2 - dia / 2);
             return e;

@@ -77,7 +77,7 @@ namespace PelvaLix.UI {
             head.Children.Add(new TextBlock { Text = "Библиотека профилей", FontSize = 26, FontWeight = FontWeights.SemiBold,
                 Foreground = PrivavexForm.Light, Margin = new Thickness(0, 12, 0, 0) });
             head.Children.Add(new TextBlock { Text = "Плинтусы, карнизы, молдинги, русты, поручни, импосты, кромки плит, кровля и ступени. Отметьте нужные — плагин создаст семейства и типы.", FontSize = 13,
-                Foreground = (Brush)PrivavexForm.Hex("A1A1A6"), Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap });
+                Foreground = PrivavexForm.Hex("A1A1A6"), Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap });
             var dark = new Border { Background = Brushes.Black, Padding = new Thickness(28, 18, 28, 22), Child = head };
 
             _load = Pill("Загрузить в проект", true, Accept);
@@ -137,16 +137,16 @@ namespace PelvaLix.UI {
             }
             // When nothing is shown, All returns true. The button then reads "Снять выбор" and
             // clicking it removes nothing.
-            var all2 = new Button { Content = shown.All(_selected.Contains) ? "Снять выбор в разделе" : "Выбрать весь раздел",
+            var toggleSection = new Button { Content = shown.All(_selected.Contains) ? "Снять выбор в разделе" : "Выбрать весь раздел",
                 Style = PrivavexForm.PillStyle("FFFFFF", "E8E8ED", "1D1D1F", 0, false), Margin = new Thickness(0, 0, 8, 8) };
-            all2.Click += (s, e) => {
+            toggleSection.Click += (s, e) => {
                 // Affects only the profiles in the current filter. Selections in other groups stay
                 // as they are.
                 if (shown.All(_selected.Contains)) foreach (var p in shown) _selected.Remove(p);
                 else foreach (var p in shown) _selected.Add(p);
                 Refresh();
             };
-            _filters.Children.Add(all2);
+            _filters.Children.Add(toggleSection);
             Count();
         }
 

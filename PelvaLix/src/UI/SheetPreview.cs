@@ -1035,17 +1035,17 @@ namespace PelvaLix.UI
                     Hatch(dc, new Rect(xw, d.Y, wwth, d.Height * 0.78), Hx.Brick);
                     Hatch(dc, new Rect(xw + wwth, d.Y, d.Width * 0.05, d.Height * 0.78), Hx.Gypsum);
                     Hatch(dc, new Rect(xw + wwth + d.Width * 0.05, d.Y, d.Width * 0.035, d.Height * 0.74), Hx.Gypsum);
-                    double col = d.Y + d.Height * 0.78;
-                    Hatch(dc, new Rect(d.X, col + d.Height * 0.08, d.Width, d.Height * 0.14), Hx.Concrete);   // slab
-                    Hatch(dc, new Rect(xw + wwth, col - d.Height * 0.0, d.Width - wwth, d.Height * 0.08), Hx.Screed);
-                    Hatch(dc, new Rect(xw + wwth + d.Width * 0.085 + 2, col - d.Height * 0.05, d.Width - wwth - d.Width * 0.085 - 2, d.Height * 0.05), Hx.Oak);
-                    dc.DrawRectangle(Black, null, new Rect(xw + wwth + d.Width * 0.085, col - d.Height * 0.06, 2, d.Height * 0.06));
+                    double floorY = d.Y + d.Height * 0.78;
+                    Hatch(dc, new Rect(d.X, floorY + d.Height * 0.08, d.Width, d.Height * 0.14), Hx.Concrete);   // slab
+                    Hatch(dc, new Rect(xw + wwth, floorY - d.Height * 0.0, d.Width - wwth, d.Height * 0.08), Hx.Screed);
+                    Hatch(dc, new Rect(xw + wwth + d.Width * 0.085 + 2, floorY - d.Height * 0.05, d.Width - wwth - d.Width * 0.085 - 2, d.Height * 0.05), Hx.Oak);
+                    dc.DrawRectangle(Black, null, new Rect(xw + wwth + d.Width * 0.085, floorY - d.Height * 0.06, 2, d.Height * 0.06));
                     anchors.AddRange(new[] {
                         new Point(xw + wwth * 0.5, d.Y + d.Height * 0.30),
                         new Point(xw + wwth + d.Width * 0.03, d.Y + d.Height * 0.40),
-                        new Point(xw + wwth + d.Width * 0.30, col - d.Height * 0.025),
-                        new Point(xw + wwth + d.Width * 0.30, col + d.Height * 0.04),
-                        new Point(d.X + d.Width * 0.6, col + d.Height * 0.15) });
+                        new Point(xw + wwth + d.Width * 0.30, floorY - d.Height * 0.025),
+                        new Point(xw + wwth + d.Width * 0.30, floorY + d.Height * 0.04),
+                        new Point(d.X + d.Width * 0.6, floorY + d.Height * 0.15) });
                     break;
                 }
 
@@ -1164,7 +1164,7 @@ namespace PelvaLix.UI
             xs[0] = c.X; for (int i = 0; i < cols.Length; i++) xs[i + 1] = xs[i] + cols[i] * c.Width;
             for (int i = 0; i < cols.Length; i++)
                 Bar(dc, xs[i] + 2, top + head / 2, (xs[i + 1] - xs[i] - 4) * 0.6, 2, Gray);
-            string[] swM = { "E6DCCB", "C9A47A", "2B2B2D", "B08D57", "B5AFA5", "A7B99B", "8C6A4F", "EDE6DA" };
+            string[] swatchColors = { "E6DCCB", "C9A47A", "2B2B2D", "B08D57", "B5AFA5", "A7B99B", "8C6A4F", "EDE6DA" };
             for (int i = 0; i < rows; i++)
             {
                 double ry = top + head + i * row;
@@ -1182,7 +1182,7 @@ namespace PelvaLix.UI
                             // The swatch fits both the cell width minus 4 and the row height minus
                             // 3.
                             double sz = Math.Min(w - 4, row - 3);
-                            dc.DrawRoundedRectangle(B(swM[(i + rnd.Next(3)) % swM.Length]), null,
+                            dc.DrawRoundedRectangle(B(swatchColors[(i + rnd.Next(3)) % swatchColors.Length]), null,
                                 new Rect(xs[j] + (w - sz) / 2, ry + S, sz, sz), S, S);
                         }
                         else
@@ -1276,7 +1276,7 @@ namespace PelvaLix.UI
             dc.PushClip(new RectangleGeometry(rr));
             // The back wall fills 30–72% of the width and 20–66% of the height. The side walls,
             // ceiling and floor connect its corners to the zone corners.
-            double bx0 = rr.X + rr.Width * 0.30, bxg = rr.X + rr.Width * 0.72;       // back wall inset
+            double bx0 = rr.X + rr.Width * 0.30, bx1 = rr.X + rr.Width * 0.72;       // back wall inset
             double by0 = rr.Y + rr.Height * 0.20, byf = rr.Y + rr.Height * 0.66;     // back wall band
             // point on the left wall by depth (z = 0 front edge, z = 1 back edge) and height
             Point LW(double z, double alpha)
@@ -1289,45 +1289,45 @@ namespace PelvaLix.UI
                 return new Point(lxx, lyt + (lyf - lyt) * alpha);
             }
             var tl = rr.TopLeft; var tre = rr.TopRight; var fl = rr.BottomLeft; var fre = rr.BottomRight;
-            var bl = new Point(bx0, by0); var br = new Point(bxg, by0);
-            var fG = new Point(bxg, byf); var flr = new Point(bx0, byf);
+            var bl = new Point(bx0, by0); var br = new Point(bx1, by0);
+            var frr = new Point(bx1, byf); var flr = new Point(bx0, byf);
             // ceiling and side walls (gradient planes)
             dc.DrawGeometry(B(p[3]), null, Poly(true, tl, tre, br, bl));
             // The back wall is painted after the ceiling, side walls and floor, and covers their
             // inner ends.
             dc.DrawGeometry(new LinearGradientBrush(C(p[1]), C(p[2]), 0), null, Poly(true, tl, bl, flr, fl));
-            dc.DrawGeometry(new LinearGradientBrush(C(p[2]), C(p[1]), 0), null, Poly(true, tre, fre, fG, br));
+            dc.DrawGeometry(new LinearGradientBrush(C(p[2]), C(p[1]), 0), null, Poly(true, tre, fre, frr, br));
             // floor with converging boards
-            dc.DrawGeometry(new LinearGradientBrush(C(p[4]), C(p[5]), 90), null, Poly(true, fl, flr, fG, fre));
+            dc.DrawGeometry(new LinearGradientBrush(C(p[4]), C(p[5]), 90), null, Poly(true, fl, flr, frr, fre));
             for (int i = 1; i < 9; i++)
             {
                 double u = i / 9.0;
                 // Each board line joins equal fractions of the back floor edge and the front edge,
                 // so the lines converge toward the back wall.
-                dc.DrawLine(P(B(p[5], 90), 0.6), new Point(bx0 + (bxg - bx0) * u, byf), new Point(rr.X + rr.Width * u, rr.Bottom));
+                dc.DrawLine(P(B(p[5], 90), 0.6), new Point(bx0 + (bx1 - bx0) * u, byf), new Point(rr.X + rr.Width * u, rr.Bottom));
             }
             // back wall, window on the left wall with light on the floor
-            dc.DrawRectangle(B(p[0]), null, new Rect(bl, fG));
+            dc.DrawRectangle(B(p[0]), null, new Rect(bl, frr));
             var glass = P(B(p[1]), 0.8);
             var span = new LinearGradientBrush(Color.FromArgb(235, 255, 255, 255), Color.FromArgb(170, 240, 244, 248), 90);
             dc.DrawGeometry(span, glass, Poly(true, LW(0.30, 0.14), LW(0.78, 0.18), LW(0.78, 0.74), LW(0.30, 0.78)));
             dc.DrawLine(glass, LW(0.54, 0.16), LW(0.54, 0.76));
-            dc.DrawGeometry(B("FFFFFF", 45), null, Poly(true, LW(0.30, 0.78), LW(0.78, 0.74), new Point(bx0 + (bxg - bx0) * 0.35, byf + (rr.Bottom - byf) * 0.35), new Point(rr.X + rr.Width * 0.25, rr.Bottom)));
-            var vent = new Rect(bx0 + (bxg - bx0) * 0.36, by0 + (byf - by0) * 0.16, (bxg - bx0) * 0.28, (byf - by0) * 0.30);
+            dc.DrawGeometry(B("FFFFFF", 45), null, Poly(true, LW(0.30, 0.78), LW(0.78, 0.74), new Point(bx0 + (bx1 - bx0) * 0.35, byf + (rr.Bottom - byf) * 0.35), new Point(rr.X + rr.Width * 0.25, rr.Bottom)));
+            var vent = new Rect(bx0 + (bx1 - bx0) * 0.36, by0 + (byf - by0) * 0.16, (bx1 - bx0) * 0.28, (byf - by0) * 0.30);
             dc.DrawRectangle(B(p[8], 200), null, vent);
-            var table = new Point((bx0 + bxg) / 2, byf + (rr.Bottom - byf) * 0.28);
-            dc.DrawEllipse(B(p[7], 230), null, table, (bxg - bx0) * 0.62, (rr.Bottom - byf) * 0.16);
-            var sofa = new Rect(bx0 + (bxg - bx0) * 0.12, byf - (byf - by0) * 0.24, (bxg - bx0) * 0.76, (byf - by0) * 0.30);
+            var table = new Point((bx0 + bx1) / 2, byf + (rr.Bottom - byf) * 0.28);
+            dc.DrawEllipse(B(p[7], 230), null, table, (bx1 - bx0) * 0.62, (rr.Bottom - byf) * 0.16);
+            var sofa = new Rect(bx0 + (bx1 - bx0) * 0.12, byf - (byf - by0) * 0.24, (bx1 - bx0) * 0.76, (byf - by0) * 0.30);
             dc.DrawRoundedRectangle(B(p[6]), null, sofa, 3, 3);
             dc.DrawRoundedRectangle(B("FFFFFF", 40), null, new Rect(sofa.X + 2, sofa.Y + sofa.Height * 0.5, sofa.Width - 4, sofa.Height * 0.2), 2, 2);
             var lamp = new Point(table.X, table.Y - (rr.Bottom - byf) * 0.03);
-            dc.DrawEllipse(B("000000", 30), null, new Point(lamp.X, lamp.Y + (rr.Bottom - byf) * 0.025), (bxg - bx0) * 0.11, (rr.Bottom - byf) * 0.03);
-            dc.DrawEllipse(B("8C6A4F"), null, lamp, (bxg - bx0) * 0.10, (rr.Bottom - byf) * 0.035);
-            dc.DrawEllipse(B("FFFFFF", 45), null, new Point(lamp.X - (bxg - bx0) * 0.02, lamp.Y - 0.6), (bxg - bx0) * 0.06, (rr.Bottom - byf) * 0.015);
-            var stand = new Point((bx0 + bxg) / 2 + (bxg - bx0) * 0.12, rr.Y + (by0 - rr.Y) * 0.35);
+            dc.DrawEllipse(B("000000", 30), null, new Point(lamp.X, lamp.Y + (rr.Bottom - byf) * 0.025), (bx1 - bx0) * 0.11, (rr.Bottom - byf) * 0.03);
+            dc.DrawEllipse(B("8C6A4F"), null, lamp, (bx1 - bx0) * 0.10, (rr.Bottom - byf) * 0.035);
+            dc.DrawEllipse(B("FFFFFF", 45), null, new Point(lamp.X - (bx1 - bx0) * 0.02, lamp.Y - 0.6), (bx1 - bx0) * 0.06, (rr.Bottom - byf) * 0.015);
+            var stand = new Point((bx0 + bx1) / 2 + (bx1 - bx0) * 0.12, rr.Y + (by0 - rr.Y) * 0.35);
             dc.DrawLine(P(B("2B2B2D", 255), 0.6), stand, new Point(stand.X, by0 + (byf - by0) * 0.12));
-            dc.DrawEllipse(new RadialGradientBrush(C("F4E2BE"), C("B08D57")), null, new Point(stand.X, by0 + (byf - by0) * 0.14), (bxg - bx0) * 0.07, (byf - by0) * 0.05);
-            var plant = new Point(bxg + (rr.Right - bxg) * 0.35, rr.Y + rr.Height * 0.78);
+            dc.DrawEllipse(new RadialGradientBrush(C("F4E2BE"), C("B08D57")), null, new Point(stand.X, by0 + (byf - by0) * 0.14), (bx1 - bx0) * 0.07, (byf - by0) * 0.05);
+            var plant = new Point(bx1 + (rr.Right - bx1) * 0.35, rr.Y + rr.Height * 0.78);
             dc.DrawRectangle(B("2B2B2D", 200), null, new Rect(plant.X - 4, plant.Y, 8, 8));
             // Leaf offsets and sizes are given for a 300 × 200 zone and scaled to the actual one.
             foreach (var (px, py) in new[] { (-5.0, -6.0), (4.0, -9.0), (0.0, -14.0), (-7.0, -12.0), (6.0, -3.0) })
@@ -1425,9 +1425,9 @@ namespace PelvaLix.UI
                     dc.DrawRectangle(Trav, P(Gray, 0.5), new Rect(leaf.X - 2, leaf.Bottom, leaf.Width + 4, 2));     // sill
                 }
                 // circled opening mark and width
-                double bcy = 4.5, off = bcy + 3;
+                double markRadius = 4.5, off = markRadius + 3;
                 // The mark has radius 4.5 and sits 3 px above the top of the leaf.
-                dc.DrawEllipse(Paper, P(Ink, 0.7), new Point(cx, leaf.Y - off), bcy, bcy);
+                dc.DrawEllipse(Paper, P(Ink, 0.7), new Point(cx, leaf.Y - off), markRadius, markRadius);
                 // The prefix letter depends on variant, followed by the 1-based position.
                 Centered(dc, (variant == 0 ? "Д" : "О") + (i + 1), 4.5, Ink, new Point(cx, leaf.Y - off - 0.3), 0, true);
                 // Doors are dimensioned along the floor, windows just below the sill.

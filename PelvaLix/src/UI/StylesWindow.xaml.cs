@@ -95,7 +95,7 @@ namespace PelvaLix.UI
             cardStack.Children.Add(description);
             cardStack.Children.Add(buttons);
 
-            var card = new Border
+            return new Border
             {
                 Background = Brushes.White,
                 CornerRadius = new CornerRadius(22),
@@ -103,8 +103,6 @@ namespace PelvaLix.UI
                 Margin = new Thickness(6),
                 Child = cardStack
             };
-
-            return card;
         }
 
         /// <summary>
