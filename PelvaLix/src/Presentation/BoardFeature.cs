@@ -21,7 +21,7 @@ static class BoardFeature
     /// </summary>
     static (double W, double H) SizeMm(string f) => f == "A0" ? (1189, 841) : f == "A2" ? (594, 420) : (841, 594);
 
-    internal static double Zx(double mm) => PodBoardKit.Mm(mm);
+    internal static double Mm(double mm) => PodBoardKit.Mm(mm);
 
     /// <summary>Кнопка: спросить формат и что ставить, собрать, показать сводку.</summary>
     public static void Run(UIApplication app)
@@ -209,7 +209,7 @@ static class BoardFeature
         var (W0, H0) = SizeMm(o.Format);
         // Размеры и кегли масштабируются от формата A1.
         var scale = W0 / 841.0;
-        // S applies the format factor, then PodBoardKit.Mm; Zx and non-scaled sizes skip the
+        // S applies the format factor, then PodBoardKit.Mm; Mm and non-scaled sizes skip the
         // factor.
         double S(double mm) => PodBoardKit.Mm(mm * scale);
         // Text heights are rounded to 0.5 mm and never below 2.5 mm. Ts(14) on A0: 14 × 1.414 =
@@ -671,15 +671,15 @@ static class BoardFeature
     static void DrawExplication(Document doc, View v, List<Room> rooms, double W, double Hd,
                                 double ts, TextNoteType reg, TextNoteType bold, GraphicsStyle thin, GraphicsStyle ink)
     {
-        double rowH = Zx(ts * 2.4), capH = Zx(ts * 2.8);
-        double textH = Zx(ts * 1.2);
+        double rowH = Mm(ts * 2.4), capH = Mm(ts * 2.8);
+        double textH = Mm(ts * 1.2);
         // Centres a text line of height textH inside a row of height h whose top is rowTop. Y
         // grows negative downward from 0.
         double TextTop(double rowTop, double h) => rowTop - (h - textH) / 2;
-        double gapD = Zx(8);
+        double gapD = Mm(8);
         // Columns that fit the width, 1 to 3, each at least 62 mm plus an 8 mm gap. For W = 250
         // mm: floor(258 / 70) = 3.
-        int fit = Math.Max(1, Math.Min(3, (int)Math.Floor((W + gapD) / (Zx(62) + gapD))));
+        int fit = Math.Max(1, Math.Min(3, (int)Math.Floor((W + gapD) / (Mm(62) + gapD))));
         // Rows per column, never fewer than 3. With ts = 3 (rowH 7.2, capH 8.4) and Hd = 180 mm:
         // floor((180 − 8.4 − 11.52) / 7.2) = 22.
         int take = Math.Max(3, (int)Math.Floor((Hd - capH - rowH * 1.6) / rowH));
@@ -696,11 +696,11 @@ static class BoardFeature
             all.Add(new[] { "…", $"и ещё {rooms.Count - keep} пом.", RevitHelpers.M2(rooms.Skip(keep).Sum(r => r.Area)) });
         }
         var colW = (W - gapD * (cols - 1)) / cols;
-        var cw = Math.Max(Zx(ts * 4.5), colW * 0.14);
-        var cAct = Zx(ts * 8.5);
+        var cw = Math.Max(Mm(ts * 4.5), colW * 0.14);
+        var cAct = Mm(ts * 8.5);
         // Name width in characters, taking a character as 0.62 × text height wide; never fewer
         // than 6.
-        var nameCh = Math.Max(6, (int)((colW - cw - cAct) / Zx(ts * 0.62)));
+        var nameCh = Math.Max(6, (int)((colW - cw - cAct) / Mm(ts * 0.62)));
         for (int c = 0; c < cols; c++)
         {
             var part = all.Skip(c * take).Take(take).ToList();

@@ -42,12 +42,12 @@ public static BubblesResult Make(Document doc,BubblesOptions o){
    DiaSheet.Header(doc,result.Sheet,box,"ФУНКЦИОНАЛЬНЫЕ СХЕМЫ",DiaSheet.ProjectName(doc)+" · "+level.Name+" · зонирование, связи помещений, градиент приватности");
    // A 26 mm header band and 4 mm margins are reserved. With budgetW = 400 and a gradient, the
    // main view gets 232 and the gradient view gets max(120, 156) = 156.
-   double budgetW=box.Wmm-4, budgetH=box.Hmm-26-4;
+   double budgetW=box.Wmm-4, budgetH=box.Hmm-DiaSheet.HeaderMm-4;
    double mw=Math.Round(budgetW*(o.Gradient?0.58:0.62));
    mainW=mw; mainH=budgetH;
    // Gradient height is 36% of the budget, kept within 70 to 130.
    gradW=Math.Max(120,budgetW-mw-12); gradH=Math.Max(70,Math.Min(130,budgetH*0.36));
-   double top=box.Y1-Kit.Mm(26);
+   double top=box.Y1-Kit.Mm(DiaSheet.HeaderMm);
    mainAt=new XYZ(box.X0+Kit.Mm(2),top,0);
    gradAt=new XYZ(box.X0+Kit.Mm(2+mw+12),top,0);
   }

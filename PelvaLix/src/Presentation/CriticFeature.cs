@@ -188,7 +188,7 @@ namespace PelvaLix.Presentation
                 var bb = ss.get_BoundingBox(sheet);
                 // Schedules have no View, so they take part only in overlap, bounds and density,
                 // not text size, scales or labels. The title-block revision schedule is left out.
-                if (bb != null) boxes.Add(new Box { Name = "спецификация " + Aa(doc.GetElement(ss.ScheduleId)?.Name ?? ss.Name), R = BoardRect.Of(bb) });
+                if (bb != null) boxes.Add(new Box { Name = "спецификация " + Quote(doc.GetElement(ss.ScheduleId)?.Name ?? ss.Name), R = BoardRect.Of(bb) });
             }
             var allViews = boxes.Where(b => b.View != null).Select(b => b.View).ToList();
             // Drafting views, legends, schedules and renderings are excluded from north, scale
@@ -226,19 +226,19 @@ namespace PelvaLix.Presentation
                     // The cutoff is 2.45, not 2.5, so a 2.5 mm size that converts to a hair under
                     // 2.5 is not flagged. Keys are per type name, so many notes of one type count
                     // once.
-                    if (mm.HasValue && mm.Value < 2.45) small["текст " + Aa(t.Name)] = mm.Value;
+                    if (mm.HasValue && mm.Value < 2.45) small["текст " + Quote(t.Name)] = mm.Value;
                 }
                 foreach (var dm in new FilteredElementCollector(doc, v.Id).OfClass(typeof(Dimension)).Cast<Dimension>())
                 {
                     var t = doc.GetElement(dm.GetTypeId());
                     var mm = SizeMm(t);
-                    if (mm.HasValue && mm.Value < 2.45) small["размеры " + Aa(t.Name)] = mm.Value;
+                    if (mm.HasValue && mm.Value < 2.45) small["размеры " + Quote(t.Name)] = mm.Value;
                 }
                 foreach (var tg in new FilteredElementCollector(doc, v.Id).OfClass(typeof(IndependentTag)))
                 {
                     var t = doc.GetElement(tg.GetTypeId());
                     var mm = SizeMm(t);
-                    if (mm.HasValue && mm.Value < 2.45) small["марки " + Aa(t.Name)] = mm.Value;
+                    if (mm.HasValue && mm.Value < 2.45) small["марки " + Quote(t.Name)] = mm.Value;
                 }
             }
             // The sheet is scanned too, for notes placed directly on it. A failing view is skipped
@@ -247,7 +247,7 @@ namespace PelvaLix.Presentation
             foreach (var v in allViews.Distinct()) { try { ScanSmall(v); } catch { } }
             if (small.Count > 0)
                 Issue(Math.Min(12, 4 * small.Count), $"Текст мельче 2,5 мм на печати ({small.Count})",
-                      Aab(small.OrderBy(kv => kv.Value).Select(kv => kv.Key + " — " + kv.Value.ToString("0.0#", PodBoardKit.Ru) + " мм"), 4) +
+                      NameList(small.OrderBy(kv => kv.Value).Select(kv => kv.Key + " — " + kv.Value.ToString("0.0#", PodBoardKit.Ru) + " мм"), 4) +
                       ". Это не прочитать даже вблизи. Поднимите кегль до 2,5–3,5 мм для подписей и 5–7 мм для заголовков.");
             else r.Good.Add("Весь читаемый текст не мельче 2,5 мм.");
 
@@ -259,7 +259,7 @@ namespace PelvaLix.Presentation
                         over.Add(boxes[i].Name + " и " + boxes[j].Name);
             if (over.Count > 0)
                 Issue(Math.Min(24, 8 * over.Count), $"Виды наезжают друг на друга ({over.Count})",
-                      Aab(over, 3) + ". Разведите их: между видами нужен воздух 10–15 мм. Не помещается — уменьшите масштаб или подрежьте кадрирование.");
+                      NameList(over, 3) + ". Разведите их: между видами нужен воздух 10–15 мм. Не помещается — уменьшите масштаб или подрежьте кадрирование.");
             else if (boxes.Count > 1) r.Good.Add("Виды не наезжают друг на друга.");
 
             // 4. Заголовки видов наезжают на соседние виды.
@@ -282,13 +282,13 @@ namespace PelvaLix.Presentation
             }
             if (labOver.Count > 0)
                 Issue(Math.Min(9, 3 * labOver.Count), $"Заголовки видов залезают на соседние виды ({labOver.Count})",
-                      Aab(labOver, 4) + ". Подвиньте заголовок под свой вид или укоротите его линию.");
+                      NameList(labOver, 4) + ". Подвиньте заголовок под свой вид или укоротите его линию.");
 
             // 5. Виды за границей штампа.
             var outside = boxes.Where(x => !x.R.Inside(area, Mm(1))).Select(b => b.Name).ToList();
             if (outside.Count > 0)
                 Issue(Math.Min(20, 10 * outside.Count), $"Вид выходит за {(hasTb ? "рамку штампа" : "край листа")} ({outside.Count})",
-                      Aab(outside, 4) + ". На печати это обрежут. Сдвиньте внутрь поля или уменьшите масштаб.");
+                      NameList(outside, 4) + ". На печати это обрежут. Сдвиньте внутрь поля или уменьшите масштаб.");
             else if (boxes.Count > 0) r.Good.Add("Всё помещается в поле листа.");
 
             // 6. Ключ листа: север, линейка.
@@ -347,7 +347,7 @@ namespace PelvaLix.Presentation
             }
             if (naked.Count > 0)
                 Issue(Math.Min(9, 3 * naked.Count), $"Виды без подписи ({naked.Count})",
-                      Aab(naked, 4) + ". Зритель не поймёт, что это и в каком масштабе. Включите заголовок видового экрана или подпишите: «План 1 этажа · 1:100».");
+                      NameList(naked, 4) + ". Зритель не поймёт, что это и в каком масштабе. Включите заголовок видового экрана или подпишите: «План 1 этажа · 1:100».");
             else if (boxes.Any(b => b.Vp != null)) r.Good.Add("У каждого вида есть подпись.");
 
             // 8. Плотность листа.
@@ -368,17 +368,17 @@ namespace PelvaLix.Presentation
                         double x = free.X + (a + .5) * free.W / cols, y = free.Y + (b2 + .5) * free.H / rows;
                         if (busy.Any(q => q.Contains(x, y))) bad++;
                     }
-                // Despite its name, this is the free share: 4 536 busy points give 1 − 0.45 = 0.55
+                // This is the free share: 4 536 busy points give 1 − 0.45 = 0.55
                 // free.
-                double density = 1d - (double)bad / (cols * rows);
-                var pct = density.ToString("P0", PodBoardKit.Ru);
+                double freeShare = 1d - (double)bad / (cols * rows);
+                var pct = freeShare.ToString("P0", PodBoardKit.Ru);
                 // Free share above 0.7 costs 12, above 0.6 costs 9, above 0.45 costs 6; below 0.08
                 // costs 8; anything between passes.
-                if (density > 0.45)
-                    Issue(density > 0.7 ? 12 : density > 0.6 ? 9 : 6,
+                if (freeShare > 0.45)
+                    Issue(freeShare > 0.7 ? 12 : freeShare > 0.6 ? 9 : 6,
                           "Лист пустоват: свободно " + pct,
                           "Пустота — ещё не воздух. Укрупните главный вид на шаг масштаба, добавьте разрез, аксонометрию или схему — или возьмите формат поменьше.");
-                else if (density < 0.08)
+                else if (freeShare < 0.08)
                     Issue(8, "Тесно: свободно всего " + pct,
                           "Виды задыхаются. Оставьте поля и промежутки 10–15 мм, второстепенное унесите на соседний лист или уменьшите масштаб вспомогательных видов.");
                 else r.Good.Add("Плотность листа в норме: свободно " + pct + ".");
@@ -396,7 +396,7 @@ namespace PelvaLix.Presentation
                               .Select(ViewLabel).ToList();
             if (coarse.Count > 0)
                 Issue(Math.Min(9, 3 * coarse.Count), $"Грубый уровень детализации ({coarse.Count})",
-                      Aab(coarse, 4) + ". На подаче это выглядит черновиком: стены без слоёв, двери палками. Поставьте «Средний» или «Высокий» — лучше на копии вида.");
+                      NameList(coarse, 4) + ". На подаче это выглядит черновиком: стены без слоёв, двери палками. Поставьте «Средний» или «Высокий» — лучше на копии вида.");
 
             // 10. Надписи и знаки листа режут край вида.
             var outTexts = new List<string>();
@@ -404,13 +404,13 @@ namespace PelvaLix.Presentation
             foreach (var tn in texts)
             {
                 var bb = tn.get_BoundingBox(sheet);
-                if (bb != null) textBoxes.Add((Aa(PodBoardKit.Trunc((tn.Text ?? "").Replace("\r", " ").Trim(), 24)), BoardRect.Of(bb)));
+                if (bb != null) textBoxes.Add((Quote(PodBoardKit.Trunc((tn.Text ?? "").Replace("\r", " ").Trim(), 24)), BoardRect.Of(bb)));
             }
             foreach (var fi in new FilteredElementCollector(doc, sheet.Id).OfClass(typeof(FamilyInstance))
                                  .Cast<FamilyInstance>().Where(x => !PodBoardKit.IsCat(x, BuiltInCategory.OST_TitleBlocks)))
             {
                 var bb = fi.get_BoundingBox(sheet);
-                if (bb != null) textBoxes.Add(("знак " + Aa(fi.Symbol?.FamilyName ?? fi.Name), BoardRect.Of(bb)));
+                if (bb != null) textBoxes.Add(("знак " + Quote(fi.Symbol?.FamilyName ?? fi.Name), BoardRect.Of(bb)));
             }
             foreach (var tb in textBoxes)
                 foreach (var b in boxes)
@@ -418,7 +418,7 @@ namespace PelvaLix.Presentation
                     { outTexts.Add(tb.name); break; }
             if (outTexts.Count > 0)
                 Issue(Math.Min(12, 3 * outTexts.Count), $"Надписи и знаки листа режут край вида ({outTexts.Count})",
-                      Aab(outTexts, 4) + ". На печати это выглядит как ошибка. Уведите надпись в поле листа или поставьте её целиком внутрь вида.");
+                      NameList(outTexts, 4) + ". На печати это выглядит как ошибка. Уведите надпись в поле листа или поставьте её целиком внутрь вида.");
 
             // OrderByDescending is stable, so issues of equal weight keep the order of the checks.
             r.Issues = r.Issues.OrderByDescending(i => i.Weight).ToList();
@@ -496,8 +496,8 @@ namespace PelvaLix.Presentation
         }
 
         internal static double Mm(double x) => PodBoardKit.Mm(x);
-        internal static string Aa(string s) => "«" + s + "»";
-        internal static string Aab(IEnumerable<string> names, int max = 4)
+        internal static string Quote(string s) => "«" + s + "»";
+        internal static string NameList(IEnumerable<string> names, int max = 4)
         {
             var d = names.Distinct().ToList();
             // With six distinct names and max 4 this gives "a, b, c, d и ещё 2".

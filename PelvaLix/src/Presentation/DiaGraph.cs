@@ -260,17 +260,17 @@ internal sealed class DiaGraph
         if (a > b) (a, b) = (b, a);
         // Length runs centre, then connection point, then centre. For example, centres 3 and 4
         // units from a door give 7.
-        double sys = D2(Nodes[a].C, at) + D2(at, Nodes[b].C);
+        double len = D2(Nodes[a].C, at) + D2(at, Nodes[b].C);
         var exist = Links.FirstOrDefault(l => l.A == a && l.B == b);
         if (exist == null)
         {
-            Links.Add(new DiaLink { A = a, B = b, At = at, Door = door, Len = sys });
+            Links.Add(new DiaLink { A = a, B = b, At = at, Door = door, Len = len });
             return;
         }
         // одна связь на пару помещений: дверь важнее перехода без двери,
         // при равном виде — более короткий путь
-        if (door && !exist.Door || (door == exist.Door && sys < exist.Len))
-        { exist.At = at; exist.Door = door; exist.Len = sys; }
+        if (door && !exist.Door || (door == exist.Door && len < exist.Len))
+        { exist.At = at; exist.Door = door; exist.Len = len; }
     }
 
     /// <summary>Вход по эвристике: имя (прихожая/вход/тамбур, холл, коридор),

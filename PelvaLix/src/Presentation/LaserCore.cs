@@ -288,13 +288,13 @@ internal static class LaserCore
         // полезная высота равна толщине. Грань наклонённой стены режем по горизонтали.
         if (o.Overlap)
         {
-            double top = outer.Min(p => p.Y), bot = outer.Max(p => p.Y);
+            double low = outer.Min(p => p.Y), high = outer.Max(p => p.Y);
             // Only walls taller than four material thicknesses are shortened, so low walls keep
             // their full height. For example, with Thick 3 the wall must be over 12 mm tall.
-            if (bot - top > 4 * o.Thick)
+            if (high - low > 4 * o.Thick)
             {
                 // Y grows with elevation, so the cut lies one thickness below the highest point.
-                double cut = bot - o.Thick;
+                double cut = high - o.Thick;
                 outer = LaserGeo.Clean(LaserGeo.ClipBelow(outer, cut));
                 // Holes left with fewer than 3 points, or with an area of 0.3 mm² or less, are
                 // dropped after the clip.
@@ -366,12 +366,12 @@ internal static class LaserCore
                 // This is how far the outline reaches past the axis end, in sheet mm. At the start
                 // it is -lo because the axis starts at X = 0. At the end it is hi minus the axis
                 // length.
-                double wall = start ? -lo : hi - raw.LenMm;     // на сколько выступает наружу
+                double protrusion = start ? -lo : hi - raw.LenMm;     // на сколько выступает наружу
                 if (corner)
                 {
                     // The flag is set when the outline reaches past the axis end by no more than a
                     // quarter of the wall width.
-                    bool knock = wall <= 0.25 * raw.WidthMm;
+                    bool knock = protrusion <= 0.25 * raw.WidthMm;
                     var np = LaserGeo.Fingers(raw.Outer, start, Th, knock);
                     // A corner is counted only when Fingers returns a different list from the one
                     // it was given.
@@ -664,12 +664,12 @@ internal static class LaserCore
     // ------------------------------------------------------------ гравировка
     private static void Label(LaserPart p)
     {
-        string l1 = p.Code + (p.Level != null && p.Level != "—" ? " · " + p.Level : "");
+        string fullLabel = p.Code + (p.Level != null && p.Level != "—" ? " · " + p.Level : "");
         var loops = p.Loops;
 
         // The code with the level is tried first, then the code alone. Each is tried at falling
         // text heights.
-        foreach (string label in l1 == p.Code ? new[] { l1 } : new[] { l1, p.Code })
+        foreach (string label in fullLabel == p.Code ? new[] { fullLabel } : new[] { fullLabel, p.Code })
             foreach (double h in new[] { 3.0, 2.2, 1.6, 1.2 })
             {
                 // Parts more than 1.15 times taller than wide get vertical text.
@@ -842,8 +842,8 @@ internal static class LaserCore
             }
             // Evenodd fill shows holes as empty.
             sb.AppendLine($"<path d=\"{shape.ToString().Trim()}\" fill=\"#FBEAE8\" fill-rule=\"evenodd\" stroke=\"#D7261E\" stroke-width=\"0.25\"/>");
-            foreach ((LaserPt A, LaserPt Bq) in p.Lines)
-                sb.AppendLine($"<line x1=\"{F(p.X + A.X)}\" y1=\"{F(H - p.Y - A.Y)}\" x2=\"{F(p.X + Bq.X)}\" y2=\"{F(H - p.Y - Bq.Y)}\" stroke=\"#1F5FD1\" stroke-width=\"0.2\"/>");
+            foreach ((LaserPt A, LaserPt B) in p.Lines)
+                sb.AppendLine($"<line x1=\"{F(p.X + A.X)}\" y1=\"{F(H - p.Y - A.Y)}\" x2=\"{F(p.X + B.X)}\" y2=\"{F(H - p.Y - B.Y)}\" stroke=\"#1F5FD1\" stroke-width=\"0.2\"/>");
             foreach (LaserText t in p.Texts)
             {
                 double x = p.X + t.At.X, y = H - p.Y - t.At.Y;
@@ -865,10 +865,10 @@ internal static class LaserCore
         LaserOptions o = job.Options;
         var sb = new StringBuilder();
 
-        StringBuilder builder = sb.AppendLine("МАКЕТ ДЛЯ ЛАЗЕРНОЙ РЕЗКИ — " + job.Project).AppendLine($"Масштаб 1:{o.Scale} · материал {LaserFeature.Mm(o.Thick)} мм · стол {LaserFeature.Mm(o.BedW)} × {LaserFeature.Mm(o.BedH)} мм · деталей {job.Parts.Count} · листов {job.Sheets.Count}");
-        StringBuilder builder1 = builder.Append("Выгружено ");
+        sb.AppendLine("МАКЕТ ДЛЯ ЛАЗЕРНОЙ РЕЗКИ — " + job.Project).AppendLine($"Масштаб 1:{o.Scale} · материал {LaserFeature.Mm(o.Thick)} мм · стол {LaserFeature.Mm(o.BedW)} × {LaserFeature.Mm(o.BedH)} мм · деталей {job.Parts.Count} · листов {job.Sheets.Count}");
+        sb.Append("Выгружено ");
         DateTime now = DateTime.Now;
-        builder1.AppendLine(now.ToString("dd.MM.yyyy HH:mm") + ". DXF R12, единицы — миллиметры. Слои: CUT — резка (красный), ENGRAVE — гравировка (синий).").AppendLine($"Зазор между деталями {LaserFeature.Mm(o.Gap)} мм, поле стола {LaserFeature.Mm(o.Margin)} мм.");
+        sb.AppendLine(now.ToString("dd.MM.yyyy HH:mm") + ". DXF R12, единицы — миллиметры. Слои: CUT — резка (красный), ENGRAVE — гравировка (синий).").AppendLine($"Зазор между деталями {LaserFeature.Mm(o.Gap)} мм, поле стола {LaserFeature.Mm(o.Margin)} мм.");
         if (o.Joints)
             sb.AppendLine("Замки: в углах — вырезы на одной стене и шипы на другой на толщину материала; у Т-примыканий — шипы и пазы в основной стене.");
         if (o.Overlap)

@@ -28,7 +28,7 @@ namespace PelvaLix.Presentation
             var ink = B(UiPal.Ink);
             var ink2 = B(UiPal.Ink.Substring(1, 6));
             var paper = B("FFFFFF");
-            var conf = B("F2F2F7");
+            var bedFill = B("F2F2F7");
             var cutL = B("D7261E");
             var fillC = B("FBEAE8");
             var engL = B("4D4D4D");
@@ -62,36 +62,36 @@ namespace PelvaLix.Presentation
                     double top0 = yRow + head;
                     // drop shadow and working area
                     dc.DrawRectangle(penFrame.Brush, null, new Rect(x0 + 4, top0 + 5, cellW, cellH));
-                    dc.DrawRectangle(conf, penFrame, new Rect(x0, top0, cellW, cellH));
+                    dc.DrawRectangle(bedFill, penFrame, new Rect(x0, top0, cellW, cellH));
 
-                    Point W2(double x, double y) => new Point(x0 + x * s, top0 + (job.Options.BedH - y) * s);
+                    Point ToCanvas(double x, double y) => new Point(x0 + x * s, top0 + (job.Options.BedH - y) * s);
 
                     foreach (var p in sh.Parts)
                     {
                         // the part itself, evenodd: the hole is the hole
                         var geo = new StreamGeometry { FillRule = FillRule.EvenOdd };
-                        using (var cx = geo.Open())
+                        using (var ctx = geo.Open())
                             foreach (var o in p.Loops)
                             {
-                                cx.BeginFigure(W2(p.X + o[0].X, p.Y + o[0].Y), true, true);
-                                cx.PolyLineTo(o.Skip(1).Select(q => W2(p.X + q.X, p.Y + q.Y)).ToList(), true, true);
+                                ctx.BeginFigure(ToCanvas(p.X + o[0].X, p.Y + o[0].Y), true, true);
+                                ctx.PolyLineTo(o.Skip(1).Select(q => ToCanvas(p.X + q.X, p.Y + q.Y)).ToList(), true, true);
                             }
                         geo.Freeze();
                         dc.DrawGeometry(fillC, penCut, geo);
 
                         // free-standing engraved lines
                         foreach (var (a, b) in p.Lines)
-                            dc.DrawLine(penEng, W2(p.X + a.X, p.Y + a.Y), W2(p.X + b.X, p.Y + b.Y));
+                            dc.DrawLine(penEng, ToCanvas(p.X + a.X, p.Y + a.Y), ToCanvas(p.X + b.X, p.Y + b.Y));
 
                         foreach (var t in p.Texts)
                         {
                             // text drawn smaller than 6 px is noise
                             if (t.H * s < 6) continue;
-                            Centered(dc, t.S, t.H * s, engL, W2(p.X + t.At.X, p.Y + t.At.Y), t.Angle);
+                            Centered(dc, t.S, t.H * s, engL, ToCanvas(p.X + t.At.X, p.Y + t.At.Y), t.Angle);
                         }
                         // part without texts: its code in the middle
                         if (p.Texts.Count == 0 && Math.Min(p.W, p.H) * s >= 14)
-                            Centered(dc, p.Code, Math.Min(16, Math.Min(p.W, p.H) * s * 0.4), ink2, W2(p.X + p.W / 2, p.Y + p.H / 2),
+                            Centered(dc, p.Code, Math.Min(16, Math.Min(p.W, p.H) * s * 0.4), ink2, ToCanvas(p.X + p.W / 2, p.Y + p.H / 2),
                                 p.W >= p.H ? 0 : 90);
                     }
                 }

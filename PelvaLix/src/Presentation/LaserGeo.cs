@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Ct = System.Collections.Generic.List<System.Collections.Generic.List<PelvaLix.Presentation.LaserPt>>;
+using LoopList = System.Collections.Generic.List<System.Collections.Generic.List<PelvaLix.Presentation.LaserPt>>;
 
 namespace PelvaLix.Presentation
 {
@@ -52,9 +52,9 @@ namespace PelvaLix.Presentation
             return all;
         }
 
-        public static bool Split(Ct loops, out List<LaserPt> outer, out Ct holes)
+        public static bool Split(LoopList loops, out List<LaserPt> outer, out LoopList holes)
         {
-            outer = null; holes = new Ct();
+            outer = null; holes = new LoopList();
             if (loops == null || loops.Count == 0) return false;
             outer = loops.OrderByDescending(l => Math.Abs(Area(l))).First();
             if (Math.Abs(Area(outer)) < 1.0) return false;
@@ -127,22 +127,22 @@ namespace PelvaLix.Presentation
                 if (len < 0.6 * (y1 - y0)) continue;
 
                 // finger count from a width of about 4 t (at least 6), rounded to odd; too narrow fingers leave the outline as is
-                int fw = (int)Math.Round(len / Math.Max(4.0 * t, 6.0));
-                if (fw % 2 == 0) fw++;  // odd, so both ends of the edge stay flat
-                if (fw < 3) fw = 3;
-                if (len / fw < 1.5 * t) return outer;
+                int fingers = (int)Math.Round(len / Math.Max(4.0 * t, 6.0));
+                if (fingers % 2 == 0) fingers++;  // odd, so both ends of the edge stay flat
+                if (fingers < 3) fingers = 3;
+                if (len / fingers < 1.5 * t) return outer;
 
                 double yLo = Math.Min(A.Y, B.Y);
                 var add = new List<LaserPt>();
-                for (int r = 0; r < fw; r++)
+                for (int r = 0; r < fingers; r++)
                 {
-                    int j = A.Y <= B.Y ? r : fw - 1 - r;
+                    int j = A.Y <= B.Y ? r : fingers - 1 - r;
                     if (j % 2 == 0) continue;
-                    double y_a = A.Y + (B.Y - A.Y) * r / fw, y_b = A.Y + (B.Y - A.Y) * (r + 1) / fw;
+                    double y_a = A.Y + (B.Y - A.Y) * r / fingers, y_b = A.Y + (B.Y - A.Y) * (r + 1) / fingers;
                     add.Add(new LaserPt(ex, y_a)); add.Add(new LaserPt(ex + d * dmm, y_a));
                     add.Add(new LaserPt(ex + d * dmm, y_b)); add.Add(new LaserPt(ex, y_b));
                     // the finger's y-range, in this outline's coordinates
-                    ranges?.Add((yLo + len * j / fw, yLo + len * (j + 1) / fw));
+                    ranges?.Add((yLo + len * j / fingers, yLo + len * (j + 1) / fingers));
                 }
 
                 var res = new List<LaserPt>(i + add.Count);
@@ -178,7 +178,7 @@ namespace PelvaLix.Presentation
         {
             for (int i = 0; i < p.Loops.Count; i++) p.Loops[i] = p.Loops[i].Select(f).ToList();
             p.Lines = p.Lines.Select(l => (f(l.Item1), f(l.Item2))).ToList();
-            foreach (var t2 in p.Texts) { t2.At = f(t2.At); t2.Angle = NormAngle(t2.Angle + turn); }
+            foreach (var text in p.Texts) { text.At = f(text.At); text.Angle = NormAngle(text.Angle + turn); }
         }
 
         public static bool Inside(List<LaserPt> poly, LaserPt p)
@@ -193,7 +193,7 @@ namespace PelvaLix.Presentation
         }
 
         // is the point inside the part (inside the outline, and outside all hole cut-outs) — region rule
-        public static bool InRegion(Ct loops, LaserPt p)
+        public static bool InRegion(LoopList loops, LaserPt p)
         {
             if (loops.Count == 0 || !Inside(loops[0], p)) return false;
             for (int i = 1; i < loops.Count; i++) if (Inside(loops[i], p)) return false;
@@ -209,7 +209,7 @@ namespace PelvaLix.Presentation
         }
 
         // smallest distance from point to any ring of the region
-        public static double Clearance(Ct loops, double x, double y)
+        public static double Clearance(LoopList loops, double x, double y)
         {
             var p = new LaserPt(x, y);
             double m = Double.MaxValue;
@@ -219,7 +219,7 @@ namespace PelvaLix.Presentation
         }
 
         // corners and centre must be in the region; no edge may cross the rectangle, and free-standing lines must keep buf away
-        public static bool RectFree(Ct loops, List<(LaserPt a, LaserPt b)> lines, double cx, double cy, double hx, double hy)
+        public static bool RectFree(LoopList loops, List<(LaserPt a, LaserPt b)> lines, double cx, double cy, double hx, double hy)
         {
             double x0 = cx - hx, x1 = cx + hx, y0 = cy - hy, y1 = cy + hy;
             var pts = new[] { new LaserPt(x0, y0), new LaserPt(x1, y0), new LaserPt(x1, y1), new LaserPt(x0, y1), new LaserPt(cx, cy) };
@@ -233,9 +233,9 @@ namespace PelvaLix.Presentation
             if (lines != null)
             {
                 const double buf = 0.5;
-                foreach (var (la, lb2) in lines)
+                foreach (var (lineA, lineB) in lines)
                 {
-                    var a = la; var b = lb2;
+                    var a = lineA; var b = lineB;
                     if (ClipSeg(ref a, ref b, x0 - buf, y0 - buf, x1 + buf, y1 + buf)) return false;
                 }
             }
@@ -273,11 +273,11 @@ namespace PelvaLix.Presentation
                 while (h.Count >= 2 && Cross(h[h.Count - 2], h[h.Count - 1], p) <= 0) h.RemoveAt(h.Count - 1);
                 h.Add(p);
             }
-            int t2 = h.Count + 1;
+            int upperMin = h.Count + 1;
             for (int i = P.Count - 2; i >= 0; i--)
             {
                 var p = P[i];
-                while (h.Count >= t2 && Cross(h[h.Count - 2], h[h.Count - 1], p) <= 0) h.RemoveAt(h.Count - 1);
+                while (h.Count >= upperMin && Cross(h[h.Count - 2], h[h.Count - 1], p) <= 0) h.RemoveAt(h.Count - 1);
                 h.Add(p);
             }
             h.RemoveAt(h.Count - 1);

@@ -147,7 +147,7 @@ namespace PelvaLix.Presentation
                 // Линия короче двойного допуска для Revit не линия.
                 if (a.DistanceTo(b) <= doc.Application.ShortCurveTolerance * 2d) return null;
                 var c = doc.Create.NewDetailCurve(v, Line.CreateBound(a, b));
-                if (gs != null) try { ((CurveElement)c).LineStyle = gs; } catch { }
+                if (gs != null) try { c.LineStyle = gs; } catch { }
                 return c;
             }
             catch { return null; }
@@ -295,14 +295,14 @@ namespace PelvaLix.Presentation
                 // A target that already has displacements is left alone, so running this twice
                 // adds no duplicates.
                 if (DisplacementElement.GetDisplacementElementIds(to).Count > 0) return;
-                var ids = DisplacementElement.GetDisplacementElementIds(from)
+                var displacements = DisplacementElement.GetDisplacementElementIds(from)
                     .Select(id => doc.GetElement(id) as DisplacementElement).Where(d => d != null).ToList();
-                if (ids.Count == 0) return;
+                if (displacements.Count == 0) return;
                 var made = new Dictionary<ElementId, DisplacementElement>();
                 // A child is skipped until its parent has been made. Each pass can therefore add
                 // one more level, so chains deeper than eight levels are left incomplete.
-                for (int pass = 0; pass < 8 && made.Count < ids.Count; pass++)
-                    foreach (DisplacementElement d in ids)
+                for (int pass = 0; pass < 8 && made.Count < displacements.Count; pass++)
+                    foreach (DisplacementElement d in displacements)
                     {
                         if (made.ContainsKey(d.Id)) continue;
                         DisplacementElement parent = null;

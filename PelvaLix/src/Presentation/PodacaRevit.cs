@@ -253,8 +253,7 @@ namespace PelvaLix.Presentation
 
         public static ElementId NewImageType(Document doc, string path)
         {
-            var it = ImageType.Create(doc, new ImageTypeOptions(path, false, ImageTypeSource.Import));
-            return it.Id;
+            return ImageType.Create(doc, new ImageTypeOptions(path, false, ImageTypeSource.Import)).Id;
         }
 
         public static ImageInstance PlaceImage(Document doc, View view, ElementId type, double cx, double cy, double width)

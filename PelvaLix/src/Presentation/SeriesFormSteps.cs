@@ -359,8 +359,8 @@ namespace PelvaLix.Presentation
                     var c = cells[i];
                     // Image centre y, since images are placed by centre: ImgTop minus half the
                     // image height.
-                    double imgH = c.ImgTop - c.H / 2;
-                    try { SeriesKit.PlaceFit(doc, sheet, pngs[i], new XYZ(c.Cx, imgH, 0), c.W, c.H); }
+                    double imgCy = c.ImgTop - c.H / 2;
+                    try { SeriesKit.PlaceFit(doc, sheet, pngs[i], new XYZ(c.Cx, imgCy, 0), c.W, c.H); }
                     catch { /* a frame that will not place leaves an empty cell, not a dead run */ }
                     SeriesKit.Note(doc, sheet, new XYZ(c.Cx - c.W / 2, c.CellTop, 0), 0, (i + 1).ToString(),
                         bigType, HorizontalTextAlignment.Left);
@@ -372,8 +372,8 @@ namespace PelvaLix.Presentation
                     // Arrows go only between neighbours in the same row; the last column of each
                     // row gets none.
                     if (c.Col < c.InRow - 1)
-                        SeriesKit.Arrow(doc, sheet, new XYZ(c.Cx + c.W / 2 + gap * 0.2, imgH, 0),
-                            new XYZ(c.Cx + c.W / 2 + gap * 0.8, imgH, 0), gap * 0.2, line);
+                        SeriesKit.Arrow(doc, sheet, new XYZ(c.Cx + c.W / 2 + gap * 0.2, imgCy, 0),
+                            new XYZ(c.Cx + c.W / 2 + gap * 0.8, imgCy, 0), gap * 0.2, line);
                 }
                 t.Commit();
                 return sheet;

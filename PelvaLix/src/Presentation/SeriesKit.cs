@@ -240,7 +240,7 @@ namespace PelvaLix.Presentation
                                             int forcedCols = 0)
         {
             double areaW = box.W, areaH = top - box.Y0;
-            int bestCols = 1; double bestEw = 0;
+            int bestCols = 1; double bestW = 0;
             for (int cols = 1; cols <= n; cols++)
             {
                 if (forcedCols > 0 && cols != forcedCols) continue;
@@ -254,12 +254,12 @@ namespace PelvaLix.Presentation
                 double c = Math.Min(byW, byH);
                 // The 1.0001 factor means a near tie keeps the smaller column count. A forcedCols
                 // above n never matches, so it falls back to one column at the 20 mm floor.
-                if (c > bestEw * 1.0001) { bestEw = c; bestCols = cols; }
+                if (c > bestW * 1.0001) { bestW = c; bestCols = cols; }
             }
             // The 20 mm floor applies even when nothing fits, so cells can overflow the area.
-            double ew = Math.Max(bestEw, Kit.Mm(20));
+            double cellW = Math.Max(bestW, Kit.Mm(20));
             int colsN = bestCols, rowsN = (n + colsN - 1) / colsN;
-            double imgH = ew * aspect;
+            double imgH = cellW * aspect;
             double rowH = topBand + imgH + bottomBand;
             double used = rowsN * rowH + (rowsN - 1) * gapY;
             // Spare height centres the grid vertically; when the grid overflows, it starts at the
@@ -271,15 +271,15 @@ namespace PelvaLix.Presentation
                 int row = k / colsN, col = k % colsN;
                 // A short last row is centred horizontally on its own width.
                 int inRow = Math.Min(colsN, n - row * colsN);
-                double rowW = inRow * ew + (inRow - 1) * gapX;
+                double rowW = inRow * cellW + (inRow - 1) * gapX;
                 double startX = box.X0 + (areaW - rowW) / 2;
                 double cellTop = y0 - row * (rowH + gapY);
                 cells.Add(new SeriesCell
                 {
-                    Cx = startX + col * (ew + gapX) + ew / 2,
+                    Cx = startX + col * (cellW + gapX) + cellW / 2,
                     CellTop = cellTop,
                     ImgTop = cellTop - topBand,
-                    W = ew, H = imgH, Col = col, InRow = inRow
+                    W = cellW, H = imgH, Col = col, InRow = inRow
                 });
             }
             return cells;

@@ -96,7 +96,7 @@ namespace PelvaLix.Presentation
             max.ValueChanged += (s, e) => { if (mode.SelectedIndex == 0) Refresh(); };
 
             SbResult res = null;
-            List<View3D> cams2 = null;
+            List<View3D> newCams = null;
 
             void Checks()
             {
@@ -151,8 +151,8 @@ namespace PelvaLix.Presentation
                     {
                         string cameraNote;
                         // Guards against no style being selected, which is index -1.
-                        cams2 = MakeCameras(doc, stops, StyleValues[Math.Max(0, style.SelectedIndex)], out cameraNote);
-                        views = cams2.Cast<View>().ToList();
+                        newCams = MakeCameras(doc, stops, StyleValues[Math.Max(0, style.SelectedIndex)], out cameraNote);
+                        views = newCams.Cast<View>().ToList();
                         baseTitles = stops.Select(s => s.Title).ToList();
                         defaults = stops.Select(s => s.Caption).ToList();
                         routeText = exterior ? "обход здания" : RouteText(baseTitles);
@@ -181,7 +181,7 @@ namespace PelvaLix.Presentation
             SeriesKit.Show(app, res.Sheet);
             var sb = new StringBuilder();
             sb.AppendLine(res.Sheet != null ? Kit.SheetLine(res.Sheet, res.Frames.Count) : "Лист собрать не получилось" + (res.Frames.Count == 0 ? " — кадры не выгрузились." : "."));
-            if (cams2 != null) sb.AppendLine("Камер создано: " + cams2.Count + " («Подача · Кадр 01 — …»).");
+            if (newCams != null) sb.AppendLine("Камер создано: " + newCams.Count + " («Подача · Кадр 01 — …»).");
             if (res.Failed.Count > 0) sb.AppendLine("Не вышло: " + string.Join("; ", res.Failed) + ".");
             if (res.Gif != null) sb.AppendLine("Файлы (кадры и GIF): " + res.Folder);
             RevitHelpers.Report(sb.ToString().TrimEnd());
@@ -428,7 +428,7 @@ namespace PelvaLix.Presentation
                 // kept.
                 doc.Regenerate();
                 var fcb = v.CropBox;
-                double fR = ((double)fcb.Max.X - fcb.Min.X) / Math.Max(1e-9, (double)fcb.Max.Y - fcb.Min.Y);   // какая рамка получилась
+                double fR = (fcb.Max.X - fcb.Min.X) / Math.Max(1e-9, fcb.Max.Y - fcb.Min.Y);   // какая рамка получилась
                 // More than 25 % off 1.5, which is outside 1.125–1.875, counts as rejected.
                 if (double.IsNaN(fR) || Math.Abs(fR - Aspect) / Aspect > 0.25)   // не сработало — вернуть исходную рамку
                 {
@@ -458,18 +458,18 @@ namespace PelvaLix.Presentation
                     var seed = viewDir.CrossProduct(XYZ.BasisZ);
                     // The seed is zero only for a vertical look direction.
                     var up = seed.GetLength() < 1e-6 ? XYZ.BasisY : seed.Normalize().CrossProduct(viewDir).Normalize();
-                    var section = View3D.CreatePerspective(doc, type.Id);
-                    section.SetOrientation(new ViewOrientation3D(eye, up, viewDir));
+                    var camera = View3D.CreatePerspective(doc, type.Id);
+                    camera.SetOrientation(new ViewOrientation3D(eye, up, viewDir));
                     // A naming failure is ignored and the view keeps Revit's default name.
-                    try { section.Name = Kit.UniqueViewName(doc, SeriesKit.ViewName("Подача · Кадр " + (i + 1).ToString("00") + " — " + stops[i].Title)); } catch { }
-                    SeriesKit.Clean3D(doc, section, style, false);
+                    try { camera.Name = Kit.UniqueViewName(doc, SeriesKit.ViewName("Подача · Кадр " + (i + 1).ToString("00") + " — " + stops[i].Title)); } catch { }
+                    SeriesKit.Clean3D(doc, camera, style, false);
                     // Regenerates before tuning the crop box, so the box reflects the new
                     // orientation.
                     doc.Regenerate();
-                    string tune = TunePerspective(doc, section);
+                    string tune = TunePerspective(doc, camera);
                     // The set keeps each distinct crop note once.
                     if (tune != "") bad.Add(tune);
-                    made.Add(section);
+                    made.Add(camera);
                 }
                 tx.Commit();
             }
@@ -544,9 +544,9 @@ namespace PelvaLix.Presentation
 
             // images keep their real aspect ratio (portrait or landscape); the grid gives a uniform cell
             double aspect = SeriesKit.Aspect(frames[0].path, 2.0 / 3);
-            double imgMaxW = Kit.Mm(titleH * 1.6);
-            double imgMaxH = Kit.Mm(capH * 1.7 + numH * 1.7 + 4 * s);
-            var cells = SeriesKit.Grid(box, top, frames.Count, aspect, imgMaxW, imgMaxH, Kit.Mm(8 * s), Kit.Mm(7 * s), 0);
+            double topBand = Kit.Mm(titleH * 1.6);
+            double bottomBand = Kit.Mm(capH * 1.7 + numH * 1.7 + 4 * s);
+            var cells = SeriesKit.Grid(box, top, frames.Count, aspect, topBand, bottomBand, Kit.Mm(8 * s), Kit.Mm(7 * s), 0);
 
             for (int i = 0; i < frames.Count; i++)
             {
@@ -555,8 +555,8 @@ namespace PelvaLix.Presentation
                 // If placing fails, the outline falls back to the full cell size.
                 try { var (w2, h2) = SeriesKit.PlaceFit(doc, sheet, frames[i].path, new XYZ(c.Cx, c.ImgTop - c.H / 2, 0), c.W, c.H); w = w2; h = h2; }
                 catch { }
-                double ixT = c.ImgTop - c.H / 2;                                        // центр картинки по высоте ячейки
-                SeriesKit.Rect(doc, sheet, c.Cx - w / 2, ixT - h / 2, c.Cx + w / 2, ixT + h / 2, line);
+                double imgCy = c.ImgTop - c.H / 2;                                        // центр картинки по высоте ячейки
+                SeriesKit.Rect(doc, sheet, c.Cx - w / 2, imgCy - h / 2, c.Cx + w / 2, imgCy + h / 2, line);
                 SeriesKit.Note(doc, sheet, new XYZ(left, c.CellTop, 0), 0, frames[i].num.ToString("00"), tt, HorizontalTextAlignment.Left);
                 double y = c.ImgTop - c.H - Kit.Mm(2.5 * s);
                 SeriesKit.Note(doc, sheet, new XYZ(left, y, 0), c.W, frames[i].title, ct, HorizontalTextAlignment.Left);

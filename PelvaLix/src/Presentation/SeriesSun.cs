@@ -343,13 +343,13 @@ namespace PelvaLix.Presentation
             string sub = dateText + (string.IsNullOrEmpty(place) ? "" : " · " + place) + " · тени по часам · " + SeriesKit.ProjectName(doc);
             double top = SeriesKit.Header(doc, sheet, box, "СОЛНЦЕ ПО ЧАСАМ", sub, thin);
 
-            double t1 = 8 * k, t2 = 3 * k;
-            var tMain = SeriesKit.TextType(doc, t1, true, false);
-            var tSmall = SeriesKit.TextType(doc, t2, false, true);
+            double mainMm = 8 * k, smallMm = 3 * k;
+            var tMain = SeriesKit.TextType(doc, mainMm, true, false);
+            var tSmall = SeriesKit.TextType(doc, smallMm, false, true);
             double aspect = SeriesKit.Aspect(frames[0].Png, 2 / 3.0);
             // Every size is scaled by the content box factor k, so text and gaps follow the sheet
             // size.
-            var cells = SeriesKit.Grid(box, top, frames.Count, aspect, Kit.Mm(t1 * 1.7), Kit.Mm(t2 * 2.2 + 2 * k), Kit.Mm(10 * k), Kit.Mm(8 * k));
+            var cells = SeriesKit.Grid(box, top, frames.Count, aspect, Kit.Mm(mainMm * 1.7), Kit.Mm(smallMm * 2.2 + 2 * k), Kit.Mm(10 * k), Kit.Mm(8 * k));
 
             for (int i = 0; i < frames.Count; i++)
             {

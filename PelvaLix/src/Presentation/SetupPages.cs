@@ -57,13 +57,13 @@ internal static class PodGif
         try
         {
             using var fs = File.OpenRead(path);
-            byte[] h = new byte[24];
-            if (fs.Read(h, 0, 24) < 24 || h[1] != 0x50 || h[2] != 0x4E || h[3] != 0x47) return (0, 0);
+            byte[] head = new byte[24];
+            if (fs.Read(head, 0, 24) < 24 || head[1] != 0x50 || head[2] != 0x4E || head[3] != 0x47) return (0, 0);
             // IHDR width and height are big-endian at offsets 16–23. A short read, a bad signature
             // or an error returns (0,0).
-            int w = (h[16] << 24) | (h[17] << 16) | (h[18] << 8) | h[19];
-            int hh = (h[20] << 24) | (h[21] << 16) | (h[22] << 8) | h[23];
-            return (w, hh);
+            int w = (head[16] << 24) | (head[17] << 16) | (head[18] << 8) | head[19];
+            int height = (head[20] << 24) | (head[21] << 16) | (head[22] << 8) | head[23];
+            return (w, height);
         }
         catch { return (0, 0); }
     }

@@ -135,7 +135,7 @@ namespace PelvaLix.Presentation
                 var vs = SheetViews(doc, sh);
                 if (vs.Count == 0) continue;
                 list.Add(new Source { Label = "Лист " + sh.SheetNumber + " · " + sh.Name + " · видов " + vs.Count, Views = vs, Sheet = sh });
-                if (av is ViewSheet asd && asd.Id == sh.Id) def = list.Count - 1;
+                if (av is ViewSheet activeSheet && activeSheet.Id == sh.Id) def = list.Count - 1;
             }
             return list;
         }
@@ -285,8 +285,8 @@ namespace PelvaLix.Presentation
             public readonly GraphicsStyle Contour;
             public Kit(Document doc)
             {
-                var fps = new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>().Where(f => f.GetFillPattern().IsSolidFill).OrderBy(f => f.GetFillPattern().Target != FillPatternTarget.Drafting ? 1 : 0).FirstOrDefault();
-                Solid = fps?.Id ?? ElementId.InvalidElementId;
+                var solidFill = new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>().Where(f => f.GetFillPattern().IsSolidFill).OrderBy(f => f.GetFillPattern().Target != FillPatternTarget.Drafting ? 1 : 0).FirstOrDefault();
+                Solid = solidFill?.Id ?? ElementId.InvalidElementId;
                 Contour = PodBoardKit.LineStyle(doc, "Privavex · Подача контур", 4, PodBoardKit.Ink);
             }
         }
@@ -458,9 +458,9 @@ namespace PelvaLix.Presentation
                 catch (Exception e) { res.Skipped.Add("Лист: " + e.Message); }
             }
             // ведомости листа (кроме ведомости изменений в основной надписи) ставятся на те же места
-            foreach (var ssi2 in new FilteredElementCollector(doc, src.Id).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>().Where(s2 => !s2.IsTitleblockRevisionSchedule).ToList())
+            foreach (var schedule in new FilteredElementCollector(doc, src.Id).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>().Where(s => !s.IsTitleblockRevisionSchedule).ToList())
             {
-                try { ScheduleSheetInstance.Create(doc, dst.Id, ssi2.ScheduleId, ssi2.Point); }
+                try { ScheduleSheetInstance.Create(doc, dst.Id, schedule.ScheduleId, schedule.Point); }
                 catch { }
             }
             // надписи, линии, области, аннотационные семейства и изображения листа копируются; основная надпись уже стоит

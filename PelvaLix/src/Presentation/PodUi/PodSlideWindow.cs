@@ -320,10 +320,10 @@ namespace PelvaLix.Presentation.PodUi
             if (_slides.Count == 0 || ActualWidth <= 0) return;
             // For example, slide 3 of 10 in a 1920-wide window gives 1920 × 3 / 10 = 576. The end
             // card fills the bar completely.
-            double withd = ActualWidth * (_atEnd ? 1.0 : (_index + 1.0) / _slides.Count);
+            double width = ActualWidth * (_atEnd ? 1.0 : (_index + 1.0) / _slides.Count);
             if (animate)
             {
-                var a = new DoubleAnimation(withd, TimeSpan.FromMilliseconds(380))
+                var a = new DoubleAnimation(width, TimeSpan.FromMilliseconds(380))
                     { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
                 _bar.BeginAnimation(WidthProperty, a);
             }
@@ -332,7 +332,7 @@ namespace PelvaLix.Presentation.PodUi
                 // An active Width animation would override the local value. Clearing it first lets
                 // the plain assignment take effect on resize.
                 _bar.BeginAnimation(WidthProperty, null);
-                _bar.Width = withd;
+                _bar.Width = width;
             }
         }
 
