@@ -66,8 +66,8 @@ internal static class Program
         Dictionary<int, Dictionary<string, byte[]>> versions = years.ToDictionary(y => y, y => package.Verify(y));
         foreach (int year in years)
         {
-            string ipc = Path.Combine(addinsRoot, year.ToString());
-            string folder = Path.Combine(ipc, "PelvaLix");
+            string addinDirectory = Path.Combine(addinsRoot, year.ToString());
+            string folder = Path.Combine(addinDirectory, "PelvaLix");
             // The timestamp plus a fresh GUID makes each backup folder name unique per year and
             // per run, so two installs in the same millisecond never overwrite each other's
             // backups.
@@ -77,7 +77,7 @@ internal static class Program
                 // The .addin manifest goes directly into the year folder, while the DLL and the
                 // licensing file go into its PelvaLix subfolder; the self-test rebuilds the
                 // same paths.
-                string destination = Path.Combine(name == "PelvaLix.addin" ? ipc : folder, name);
+                string destination = Path.Combine(name == "PelvaLix.addin" ? addinDirectory : folder, name);
                 if (File.Exists(destination))
                 {
                     // The backup folder is created only when an existing file is found, so a
@@ -89,7 +89,7 @@ internal static class Program
             Directory.CreateDirectory(folder);
             foreach (string name in Names)
             {
-                string destination = Path.Combine(name == "PelvaLix.addin" ? ipc : folder, name);
+                string destination = Path.Combine(name == "PelvaLix.addin" ? addinDirectory : folder, name);
                 // Files are written in Names order, so a failure partway through can leave a year
                 // with some new and some old files; the backups from this run still hold the
                 // previous copies.

@@ -306,8 +306,8 @@ internal sealed class InstallerWindow : Form
             bool found = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Autodesk", "Revit " + year, "Revit.exe"));
             using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Autodesk\\Revit\\Autodesk Revit " + year))
             {
-                string executable = key == null ? null : key.GetValue("InstallationLocation") as string;
-                if (!string.IsNullOrEmpty(executable)) found |= File.Exists(Path.Combine(executable, "Revit.exe"));
+                string location = key == null ? null : key.GetValue("InstallationLocation") as string;
+                if (!string.IsNullOrEmpty(location)) found |= File.Exists(Path.Combine(location, "Revit.exe"));
             }
             // Tag holds the year as an int, which InstallClicked casts back.
             CheckBox check = new CheckBox { Text = "Revit " + year + (found ? "  ·  найден" : ""), Tag = year, Checked = found, Bounds = new Rectangle(38, y, 380, 34), Font = new Font("Segoe UI", 16f, GraphicsUnit.Pixel) };

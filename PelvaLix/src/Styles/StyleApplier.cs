@@ -39,8 +39,8 @@ namespace PelvaLix.Styles
             if (uidoc == null) return "Откройте проект.";
             Document doc = uidoc.Document;
             View view = doc.ActiveView;
-            string ok = CheckView(view);
-            if (ok != null) return ok;
+            string check = CheckView(view);
+            if (check != null) return check;
 
             bool templateCleared = false;
             if (view.ViewTemplateId != ElementId.InvalidElementId)

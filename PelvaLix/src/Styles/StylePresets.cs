@@ -83,12 +83,11 @@ namespace PelvaLix.Styles
         /// <summary>Все встроенные стили.</summary>
         public static List<GraphicStyle> All()
         {
-            var list = new List<GraphicStyle>
+            return new List<GraphicStyle>
             {
                 Build(PrivavexNight), Build(VanillaBean), Build(Caesar), Build(NoirGold),
                 Build(RoyalPurple), Build(SamuraiRed), Build(Majolica)
             };
-            return list;
         }
 
         /// <summary>
@@ -105,9 +104,9 @@ namespace PelvaLix.Styles
             };
             foreach (var s in p.Swatches) style.Swatches.Add(C(s));
 
-            var sf = C(p.SurfaceDark);      // поверхность: тёмная заливка
-            var SF = C(p.SurfaceMid);       // поверхность: средняя заливка
-            var SF2 = C(p.SurfaceLight);    // светлая заливка
+            var fillDark = C(p.SurfaceDark); // поверхность: тёмная заливка
+            var fillMid = C(p.SurfaceMid);  // поверхность: средняя заливка
+            var fillLight = C(p.SurfaceLight); // светлая заливка
             var ln = C(p.Line);             // линии контуров
             var lm = C(p.LineMuted);        // второстепенные линии
             var cl = C(p.CutLine);          // линии в разрезе
@@ -120,7 +119,7 @@ namespace PelvaLix.Styles
             var lt = C(p.Light);            // светильники
             // Ground fill sits halfway between background and dark surface. For example, 1A1311
             // mixed with 2A2220 at 0.5 gives 22 1A 19 (26 to 42 per channel rounds to 34).
-            var grp = Mix(C(p.Background), sf, 0.5);
+            var ground = Mix(C(p.Background), fillDark, 0.5);
 
             void Rule(BuiltInCategory cat, Color fill, Color line, int lineWeight,
                       Color cutFill, Color cutLine, int cutLineWeight, int transparency = 0) =>
@@ -137,16 +136,16 @@ namespace PelvaLix.Styles
                 });
 
             // ---- Стены, перекрытия, потолки, кровли ----
-            Rule(BuiltInCategory.OST_Walls, sf, ln, 1, ct, cl, 3);
-            Rule(BuiltInCategory.OST_Floors, SF, ln, 1, ca, cl, 2);
+            Rule(BuiltInCategory.OST_Walls, fillDark, ln, 1, ct, cl, 3);
+            Rule(BuiltInCategory.OST_Floors, fillMid, ln, 1, ca, cl, 2);
             // Ceilings get the midpoint of the dark and mid surface fills, so they read between
             // walls and floors.
-            Rule(BuiltInCategory.OST_Ceilings, Mix(sf, SF, 0.5), lm, 1, ct, cl, 2);
+            Rule(BuiltInCategory.OST_Ceilings, Mix(fillDark, fillMid, 0.5), lm, 1, ct, cl, 2);
             Rule(BuiltInCategory.OST_Roofs, roof, ln, 1, ct, cl, 2);
             // ---- Лестницы, ограждения, пандусы ----
-            Rule(BuiltInCategory.OST_Stairs, SF2, cl, 1, ca, cl, 2);
-            Rule(BuiltInCategory.OST_StairsRailing, SF2, cl, 1, ca, cl, 1);
-            Rule(BuiltInCategory.OST_Ramps, SF2, cl, 1, ca, cl, 2);
+            Rule(BuiltInCategory.OST_Stairs, fillLight, cl, 1, ca, cl, 2);
+            Rule(BuiltInCategory.OST_StairsRailing, fillLight, cl, 1, ca, cl, 1);
+            Rule(BuiltInCategory.OST_Ramps, fillLight, cl, 1, ca, cl, 2);
             // ---- Конструктив: каркас ----
             Rule(BuiltInCategory.OST_StructuralColumns, st, cl, 1, ca, cl, 2);
             Rule(BuiltInCategory.OST_Columns, st, cl, 1, ca, cl, 2);
@@ -159,17 +158,17 @@ namespace PelvaLix.Styles
             Rule(BuiltInCategory.OST_CurtainWallPanels, gl, cl, 1, ct, cl, 1, 70);
             Rule(BuiltInCategory.OST_CurtainWallMullions, ln, cl, 1, cl, cl, 1);
             // ---- Мебель и оборудование ----
-            Rule(BuiltInCategory.OST_Furniture, SF, ln, 1, ca, cl, 1);
-            Rule(BuiltInCategory.OST_Casework, SF, ln, 1, ca, cl, 1);
-            Rule(BuiltInCategory.OST_GenericModel, SF, ln, 1, ca, cl, 1);
-            Rule(BuiltInCategory.OST_SpecialityEquipment, SF, ln, 1, ca, cl, 1);
-            Rule(BuiltInCategory.OST_PlumbingFixtures, SF, ln, 1, ca, cl, 1);
+            Rule(BuiltInCategory.OST_Furniture, fillMid, ln, 1, ca, cl, 1);
+            Rule(BuiltInCategory.OST_Casework, fillMid, ln, 1, ca, cl, 1);
+            Rule(BuiltInCategory.OST_GenericModel, fillMid, ln, 1, ca, cl, 1);
+            Rule(BuiltInCategory.OST_SpecialityEquipment, fillMid, ln, 1, ca, cl, 1);
+            Rule(BuiltInCategory.OST_PlumbingFixtures, fillMid, ln, 1, ca, cl, 1);
             Rule(BuiltInCategory.OST_LightingFixtures, lt, cl, 1, gl, cl, 1);
             // ---- Рельеф ----
-            Rule(BuiltInCategory.OST_Topography, grp, lm, 1, SF, lm, 1);
+            Rule(BuiltInCategory.OST_Topography, ground, lm, 1, fillMid, lm, 1);
             // A raw category id cast to BuiltInCategory; if the document has no such category,
             // GetCategory returns null and Apply and Reset skip the rule.
-            Rule((BuiltInCategory)(-2001079), grp, lm, 1, SF, lm, 1);
+            Rule((BuiltInCategory)(-2001079), ground, lm, 1, fillMid, lm, 1);
             // ---- Оси и уровни ----
             Rule(BuiltInCategory.OST_Grids, null, lm, 0, null, null, 0);
             Rule(BuiltInCategory.OST_Levels, null, lm, 0, null, null, 0);

@@ -28,9 +28,9 @@ namespace PelvaLix.Updates
                         if (UpdateCore.InstallerWaiting()) return;
 
                         var info = await UpdateCore.Latest(LicenseClient.ServerBase).ConfigureAwait(false);
-                        // "1.8.0" is taken as the installed version and must match the text shown
-                        // in the dialog.
-                        if (info == null || !UpdateCore.IsNewer(info.Version, "1.8.0")) return;
+                        // PrivavexVersion.Current is taken as the installed version and must match
+                        // the text shown in the dialog.
+                        if (info == null || !UpdateCore.IsNewer(info.Version, PrivavexVersion.Current)) return;
                         if (UpdateCore.Snoozed(info.Version)) return;
 
                         _pending = info;
